@@ -81,7 +81,7 @@ internal static class SelfTest {
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern IntPtr LoadCursorFromFile(string path);
     [DllImport("user32.dll")] static extern bool DestroyCursor(IntPtr h);
     // Mouse messages go straight to the canvas at a client position.
-    [DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr w, IntPtr l);
+    [DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr hWnd, int msg, nint w, IntPtr l);
 
     const int WM_MOUSEMOVE = 0x0200;
     const int WM_LBUTTONDOWN = 0x0201, WM_LBUTTONUP = 0x0202, WM_RBUTTONDOWN = 0x0204, WM_RBUTTONUP = 0x0205;

@@ -16,7 +16,7 @@ sealed class AppSetsDialog : IcoDialog
     /// <summary>
     /// Combines the ticked boxes as flags; with none ticked the result is 0.
     /// </summary>
-    public Platform Which => (win.Checked ? Platform.Windows : 0) | (mac.Checked ? Platform.MacOs : 0) | (lnx.Checked ? Platform.Linux : 0) | (issue.Checked ? Platform.Issue : 0);
+    public Platform Which => (win.Checked ? Platform.Web : 0) | (mac.Checked ? Platform.MacOs : 0) | (lnx.Checked ? Platform.Android : 0) | (issue.Checked ? Platform.Ios : 0);
     public string Folder        => fldr.Text.Trim();
     /// <summary>
     /// Index 1 yields the colour passed in; any other selection yields Color.White.
@@ -30,10 +30,10 @@ sealed class AppSetsDialog : IcoDialog
 
         Label("Where would you like a sample set?", 14, 12, true);
 
-        win  = Check("Windows 11 and 10, 16 to 256 px", 34, true);
-        mac  = Check("MacOS, 16 to 1024 px", 60, true);
-        lnx  = Check("Linux, 16 to 512 px", 86, true);
-        issue = Check("Issue templates - drag the folder onto a GitHub issue, with guidance files", 112, true);
+        win  = Check("Web: favicon.ico of 16 to 48 px, a touch icon, 192 and 512 px and the manifest snippets", 34, true);
+        mac  = Check("macOS: the AppIcon set, 16 to 1024 px, and AppIcon.icns", 60, true);
+        lnx  = Check("Android: launcher icons of 48 to 192 px, round ones too, and the 512 px store icon", 86, true);
+        issue = Check("iOS: the 1024 px icon on the background, with Contents.json", 112, true);
 
         Label("Use white or transparent behind the icon? Different renderers composite onto different colours, so a white set shows halos on dark taskbars, and a transparent set on little GitHub boxes. A set could include both per size, but they would not be identical, since Windows 11 takes the largest and the others make do, Android at its 512 px prefers transparent, Flathub notes the GitHub square for both.", 14, 146, false, 530).ForeColor =
             StratumTheme.DisabledText;

@@ -184,7 +184,7 @@ internal sealed class ColourPanel : StratumScroll
 		var c = v * s;
 		var x = c * (1 - Math.Abs(h / 60 % 2 - 1));
 		var m = v - c;
-		var (rp, gp, bp) = h / 60 switch
+		var (rp, gp, bp) = (h / 60) switch
 		{
 			< 1 => (c, x, 0.0),
 			< 2 => (x, c, 0.0),

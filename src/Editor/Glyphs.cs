@@ -61,6 +61,20 @@ internal static class Glyphs
         ["IMAGE_GRAFFITI"] = "<circle cx='3' cy='13' r='1'/><circle cx='6' cy='10' r='1'/><circle cx='9' cy='7' r='1'/><circle cx='12' cy='4' r='1'/><path d='M2 12q3-1 5-3t5-5'/>",
         ["ONE_POINT_MAGIC_WAND"] = "<path d='M9 2l1 2 2 1-2 1-1 2-1-2-2-1 2-1zM3 11l2 2M5 9l8 8'/>",
         ["MAGIC_WAND"] = "<path d='M10 1l1 2 2 1-2 1-1 2-1-2-2-1 2-1zM3 9l5 5M1 13l5 5M5 1l4 4M2 4l4 4M4 2l4 4'/>",
+        // Names the ribbon and panels ask for that have no drawing yet: blank placeholders.
+        ["check"] = "", ["cursor"] = "", ["default_swap_c"] = "", ["fit"] = "", ["grid"] = "", ["icon"] = "",
+        ["program"] = "", ["recolour"] = "", ["remake"] = "", ["size.add"] = "", ["shape.edit"] = "",
+        };
+
+    /// <summary>
+    /// Names callers use for glyphs the table holds under another name.
+    /// </summary>
+    private static readonly Dictionary<string, string> aliases = new()
+        {
+        ["erase.colour"] = "IMAGE_COLOR_ERASER",
+        ["gradient"] = "IMAGE_GRADIENT",
+        ["mirror.x"] = "IMAGE_FLIP_HORIZONTAL",
+        ["mirror.y"] = "IMAGE_FLIP_VERTICAL",
         };
 
     /// <summary>
@@ -71,7 +85,7 @@ internal static class Glyphs
         bool dark = StratumTheme.Current.IsDark;
         if (cache.TryGetValue((name, size, dark), out var hit)) { return hit; }
         // An unknown name throws KeyNotFoundException.
-        var bmp = StratumSvg.Render(svgOpen + names[name] + "</svg>", size, dark);
+        var bmp = StratumSvg.Render(svgOpen + names[aliases.GetValueOrDefault(name, name)] + "</svg>", size, dark);
         cache[(name, size, dark)] = bmp;
         return bmp;
         }

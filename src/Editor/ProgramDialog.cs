@@ -1,7 +1,7 @@
 namespace Lorledor.Ico.Editor;
 
 using Lorledor.Ico.Formats;
-using Lorledor.Ico.Formats.ResourceIcons;
+using static Lorledor.Ico.Formats.ResourceIcons;
 using Lorledor.Ico.Model;
 using Lorledor.UI;
 using System;

@@ -16,7 +16,7 @@ internal sealed class ShortcutsDialog : IcoDialog
 
 	public ShortcutsDialog() : base("Setări ⟶ Shortcuts", "Customize shortcuts on the tools", 520, 560)
 	{
-		((Control)Label("Select a key for each tool — changes the shortcut that the tool uses:", 14, 12, percent: false, width: 490)).ForeColor = StratumTheme.DisabledText;
+		((Control)Label("Select a key for each tool — changes the shortcut that the tool uses:", 14, 12, bold: false, width: 490)).ForeColor = StratumTheme.DisabledText;
 		var scroll = new StratumScroll { Location = new Point(14, 50), Size = new Size(492, 446), AutoScroll = true };
 		Controls.Add(scroll); int y = 4;
 		foreach (var t in Enum.GetValues<Tool>())

@@ -116,7 +116,7 @@ internal static class IclFile
                 int h = BinaryPrimitives.ReadUInt16LittleEndian(g[2..]) / 2;
                 de[0] = (byte)(width >= 256 ? 0 : width);
                 de[1] = (byte)(h >= 256 ? 0 : h);
-                img = img[4..];
+                img = img.Skip(4).ToArray();
             }
             else g[..8].CopyTo(de);
             entries.Add((de, img));

@@ -1,6 +1,5 @@
 using System.Drawing.Imaging;
 using System.Windows.Forms;
-using Lorledor.Ico.Gallery;
 using Lorledor.Ico.Model;
 using Lorledor.UI;
 

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Lorledor.Ico.Model;
-using Lorledor.Ico.Render;
 
 namespace Lorledor.Ico.Formats;
 

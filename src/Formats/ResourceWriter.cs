@@ -19,10 +19,10 @@ internal static class ResourceWriter
 	private const uint LoadAsImageResource = 32;
 
 	// RT_GROUP_ICON / RT_ICON, and their cursor twins.
-	private static readonly IntPtr TypeIcon = 3;
-	private static readonly IntPtr TypeGroupIcon = 14;
-	private static readonly IntPtr TypeCursor = 1;
-	private static readonly IntPtr TypeGroupCursor = 12;
+	private static readonly nint TypeIcon = 3;
+	private static readonly nint TypeGroupIcon = 14;
+	private static readonly nint TypeCursor = 1;
+	private static readonly nint TypeGroupCursor = 12;
 
 	/// <summary>
 	/// True when the file carries an Authenticode signature. An embedded
@@ -303,7 +303,7 @@ internal static class ResourceWriter
 	/// a number that fits in 16 bits is passed as an ordinal; any other name
 	/// is a string pointer the callee reads for the length of the call.
 	/// </summary>
-	private static void WithName(string name, Action<IntPtr> body)
+	private static void WithName(string name, Action<nint> body)
 	{
 		if (ushort.TryParse(name, out var ordinal))
 		{
@@ -364,7 +364,7 @@ internal static class ResourceWriter
 	private static extern IntPtr BeginUpdateResource(string file, bool deleteExisting);
 
 	[DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-	private static extern bool UpdateResource(IntPtr update, IntPtr type, IntPtr name,
+	private static extern bool UpdateResource(IntPtr update, IntPtr type, nint name,
 		ushort language, byte[]? data, uint size);
 
 	[DllImport("kernel32.dll", SetLastError = true)]
@@ -380,7 +380,7 @@ internal static class ResourceWriter
 	private static extern bool EnumResourceNames(IntPtr module, IntPtr type, EnumNameProc proc, IntPtr param);
 
 	[DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-	private static extern bool EnumResourceLanguages(IntPtr module, IntPtr type, IntPtr name, EnumLangProc proc, IntPtr param);
+	private static extern bool EnumResourceLanguages(IntPtr module, IntPtr type, nint name, EnumLangProc proc, IntPtr param);
 
 	[DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
 	private static extern IntPtr FindResourceEx(IntPtr module, IntPtr type, IntPtr name, ushort lang);

@@ -39,7 +39,7 @@ internal static class IconCheck
         if (doc.Kind == IconKind.Strip)
             return found;
 
-        if (doc.Kind == IconKind.Windows)
+        if (doc.Kind == IconKind.Icon)
         {
             // the platform's published size families
             var have = images.Where(i => i.Width == i.Height)

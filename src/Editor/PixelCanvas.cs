@@ -1,0 +1,5 @@
+namespace Lorledor.Ico.Editor;
+
+sealed class PixelCanvas : Control
+{
+}

@@ -1,0 +1,5 @@
+namespace Lorledor.Ico;
+
+static class Resample
+{
+}
