@@ -13,10 +13,10 @@ static class Pictures
     public static readonly string[] PictureExtensions = { ".png", ".jpg", ".jpeg", ".bmp", ".gif", ".tif", ".tiff" };
 
     public const string OpenFilter =
-        "Everything StratumICO opens|*.ico;*.cur;*.ani;*.icns;*.stratumico;*.svg;*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff;*.exe;*.dll;*.ocx;*.cpl;*.scr;*.mun;*.icl" +
+        "Everything StratumICO opens|*.ico;*.cur;*.ani;*.icns;*.iconproj;*.svg;*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff;*.exe;*.dll;*.ocx;*.cpl;*.scr;*.mun;*.icl" +
         "|Icons and cursors|*.ico;*.cur;*.ani" +
         "|macOS icons|*.icns" +
-        "|StratumICO projects|*.stratumico" +
+        "|StratumICO projects|*.iconproj" +
         "|SVG artwork|*.svg" +
         "|Pictures|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff" +
         "|Programs and libraries (their icons)|*.exe;*.dll;*.ocx;*.cpl;*.scr;*.mun;*.icl" +
