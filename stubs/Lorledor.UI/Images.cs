@@ -16,7 +16,7 @@ public static class StratumImages
         MoveFrameDown = "frame.down", Play = "play", Pause = "pause";
 
     const string Placeholder = "<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 16 16\">"
-        + "<rect x=\"1.5\" y=\"1.5\" width=\"13\" height=\"13\" rx=\"2\" fill=\"none\" stroke=\"#9a9a9a\"/></svg>";
+        + "<rect x=\"1\" y=\"1\" width=\"14\" height=\"14\" rx=\"2\" fill=\"#d4d4d4\"/></svg>";
 
     static readonly Dictionary<(string, int, StratumBadge), Bitmap> cache = [];
 
@@ -73,6 +73,13 @@ public static class StratumSvg
         }
         root.AddFirst(new XElement(ns + "style", css));
         var doc = SvgDocument.FromSvg<SvgDocument>(root.ToString());
-        return doc.Draw(size, size);
+        // The drawing is scaled to the square keeping its proportions, centred.
+        if (doc.ViewBox.Width <= 0 || doc.ViewBox.Height <= 0)
+        {
+            var own = doc.GetDimensions();
+            doc.ViewBox = new SvgViewBox(0, 0, own.Width, own.Height);
+        }
+        doc.Width = doc.Height = size;
+        return doc.Draw();
     }
 }

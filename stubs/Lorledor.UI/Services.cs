@@ -163,7 +163,7 @@ public static class Localisation
         ["ext.batch.remove"] = "Remove",
         ["ext.clear"] = "Clear",
         ["ext.batch.options"] = "Options",
-        ["ext.batch.savenextto"] = "Save next to each file",
+        ["ext.batch.savenextto"] = "Next to each file",
         ["ext.browse"] = "Browse…",
         ["ext.batch.layout.each"] = "Every Windows size",
         ["ext.batch.layout.shared"] = "Only the sizes Windows asks for",
