@@ -23,11 +23,11 @@ public static class StratumImages
     /// <summary>Every entry: its name, its category and the brand it shows (empty for none).</summary>
     public static IReadOnlyList<(string Name, string Category, string Brand)> All { get; } =
     [
-        .. new[] { "new", "open", "save", "save-as", "export", "add", "delete", "delete.selection", "cut", "copy", "paste-new",
-            "undo", "redo", "refresh", "restore", "screen", "turn.left", "turn.right", "flip.x", "flip.y",
-            "zoom.in", "zoom.out", "zoom.actual" }.Select(n => (n, "Actions", "")),
+        .. new[] { "new", "open", "save", "save-as", "export", "add", "delete", "delete.selection", "cut", "copy", "paste", "paste-new",
+            "plus", "merge", "up", "down", "undo", "redo", "refresh", "restore", "screen", "turn.left", "turn.right", "flip.x", "flip.y",
+            "zoom.in", "zoom.out", "zoom.actual", "fit" }.Select(n => (n, "Actions", "")),
         .. new[] { AddFrame, RemoveFrame, MoveFrameUp, MoveFrameDown, Play, Pause }.Select(n => (n, "Animation", "")),
-        .. new[] { "images", "layers", "layer.add", "strip", "folder-open", "keyboard" }.Select(n => (n, "Objects", "")),
+        .. new[] { "images", "layers", "layer.add", "strip", "folder-open", "keyboard", "eye", "grid" }.Select(n => (n, "Objects", "")),
         .. new[] { "error", "warning", "information", "licence", "update", "help", "privacy" }.Select(n => (n, "Status", "")),
     ];
 
