@@ -26,7 +26,7 @@ internal sealed class PreviewPanel : Control
 
         var bigger = doc.Images.Where(i => i.Width > size).OrderBy(i => i.Width).ThenByDescending(i => i.Bits).FirstOrDefault()
                      ?? doc.Images.OrderByDescending(i => i.Width).First();
-        return (Formats.Resample.To(bigger, size, size, Formats.Resample.Method.Smooth), bigger);
+        return (Resample.To(bigger, size, size, Resample.Method.Smooth), bigger);
     }
 
     protected override void OnPaint(PaintEventArgs e)

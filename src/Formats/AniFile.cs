@@ -54,7 +54,7 @@ internal static partial class AniFile
                     // Skip the 4-byte list type and walk the list's children within the list's own
                     // bounds.
                     case "LIST" when len >= 4: Walk(ch + 4, ch + len); break;     // LIST fram or LIST INAM / IART
-                    case "fram": frames.Add(d.AsSpan(ch, len).ToArray()); break;  // a cursor .CUR payload
+                    case "icon": frames.Add(d.AsSpan(ch, len).ToArray()); break;  // a cursor .CUR payload
                 }
             }
             int[] Ints(int at, int len)

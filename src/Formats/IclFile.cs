@@ -92,7 +92,7 @@ internal static class IclFile
         return output;
     }
 
-    private static byte[]? BuildIco(byte[] gd, Dictionary<int, byte[]> items, bool cursor)
+    internal static byte[]? BuildIco(byte[] gd, Dictionary<int, byte[]> items, bool cursor)
     {
         if (gd.Length < 6) return null;
         int planes = BinaryPrimitives.ReadUInt16LittleEndian(gd.AsSpan(4));
