@@ -14,7 +14,11 @@ namespace Lorledor.Ico.Formats;
 static class ResourceIcons
 {
     /// <summary>Name is the resource name, a numbered group's number as text ("103"), as <see cref="ResourceWriter"/> names groups. Index is the group's place among those listed, icons first, so an icon's is the index Windows gives it.</summary>
-    public sealed record Group(string Name, int Index, bool Cursor, byte[] Ico);
+    public sealed record Group(string Name, int Index, bool Cursor, byte[] Ico)
+    {
+        /// <summary>How a list (ProgramDialog's) shows the group.</summary>
+        public override string ToString() => Name;
+    }
 
     /// <summary>The files that can hold icon groups, as the Lift dialog offers them.</summary>
     public static readonly string[] Extensions = [".exe", ".dll", ".icl", ".cpl", ".ocx", ".scr"];
