@@ -55,7 +55,8 @@ sealed class PixelCanvas : Control
 
     /// <summary>Asked before every drawing edit; false leaves the image untouched. None set allows it.</summary>
     public Func<bool>? MayEdit { get; set; }
-    public Color Primary { get; set; } = Color.Black;
+    /// <summary>The colours start as the colour panel's do, which sets them again on every change.</summary>
+    public Color Primary { get; set; } = Color.FromArgb(59, 68, 80);
     public Color Secondary { get; set; } = Color.White;
     public bool ShowGrid { get; set; }
     public float Zoom { get; private set; } = 1;
