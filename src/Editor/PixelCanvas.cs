@@ -429,6 +429,7 @@ sealed class PixelCanvas : Control
         void Paint(Point q)
         {
             var layer = image.Edit;
+            if (tool != Tool.Smudge) Array.Copy(before, layer, layer.Length);
             if (tool == Tool.Smudge)
             {
                 foreach (var p in Line(last, q).Skip(1))
@@ -438,13 +439,8 @@ sealed class PixelCanvas : Control
                         int i = f.Y * w + f.X;
                         if (Inside(f) && (Mask is null || Mask[i] != 0)) layer[i] = carried[k] = Painting.Lerp(layer[i], carried[k], 0.6);
                     }
-                last = q;
-                image.MarkChanged();
-                Invalidate();
-                return;
             }
-            Array.Copy(before, layer, layer.Length);
-            if (tool == Tool.Move)
+            else if (tool == Tool.Move)
                 Lift(layer, before, lifted, q.X - start.X, q.Y - start.Y);
             else if (tool == Tool.Gradient)
             {
@@ -466,7 +462,6 @@ sealed class PixelCanvas : Control
                     var piece = Cover(settings.Antialias, g => Capsule(g, Mid(last), Mid(q), settings.Size));
                     for (int i = 0; i < stroke.Length; i++) stroke[i] = Math.Max(stroke[i], piece[i]);
                 }
-                last = q;
                 var c = Mirror(stroke);
                 if (tool is Tool.Pencil or Tool.Brush) Painting.Composite(layer, c, ink, Mask);
                 else
@@ -478,6 +473,7 @@ sealed class PixelCanvas : Control
                         else if (tool == Tool.Eraser || Painting.Distance(before[i], ink) <= settings.Tolerance) layer[i] = Painting.Erase(before[i], c[i] / 255.0);
                     }
             }
+            last = q;
             image.MarkChanged();
             Invalidate();
         }
