@@ -45,6 +45,7 @@ public class ResourceWriterTests
         Assert.Equal([0xFF000030, 0xFF000010], ResourceIcons.Open(dll, groups[2]).Images.Select(i => (uint)i[3, 3]));
         var cursor = ResourceIcons.Open(dll, groups[3]);
         Assert.Equal((IconKind.Cursor, new Point(1, 2), 0xFF000020), (cursor.Kind, cursor.Images[0].Hotspot, (uint)cursor.Images[0][3, 3]));
+        File.Delete(dll);
     }
 
     [Fact]
@@ -59,5 +60,6 @@ public class ResourceWriterTests
         var error = Assert.Throws<IOException>(() => ResourceWriter.Write(dll, Doc(IconKind.Icon, 16), null));
         Assert.Equal($"Could not open {Path.GetFileName(dll)} for writing: Operation not supported.", error.Message);
         Assert.Equal(bytes, File.ReadAllBytes(dll));
+        File.Delete(dll);
     }
 }
