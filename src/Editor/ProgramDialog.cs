@@ -55,7 +55,7 @@ sealed class ProgramDialog : IcoDialog
 		destination.SelectedIndex = 0;
 		Controls.Add(destination);
 
-		targetPath = new StratumTextBox { Location = new Drawing.Point(34, 352), Width = 430, Text = ResourceWriter.FreeName(program, "_icons.exe") };
+		targetPath = new StratumTextBox { Location = new Drawing.Point(34, 352), Width = 430, Text = ResourceWriter.FreeName(program, "icons") };
 		StratumButton browse = new() { Text = Language.Text(654), Location = new Drawing.Point(470, 351), Size = new Drawing.Size(74, 24) };
 		browse.Click += (_, _) =>
 		{
