@@ -40,10 +40,13 @@ public class StratumRibbon : Control
     readonly StratumBackstage backstage;
     readonly TextBox search = new() { Width = 180, Visible = false };
     internal readonly List<Control> TitleItems = [];
-    internal bool SearchShown { get => search.Visible; set => search.Visible = value; }
+    internal bool SearchShown { get; set { field = value; search.Visible = value; } }
     StratumRibbonPage? selected;
 
     public IReadOnlyList<StratumRibbonPage> Pages => pages;
+
+    /// <summary>The pages fill what the tab row leaves.</summary>
+    public override Rectangle DisplayRectangle => new(0, Head + 1, Width, Height - Head - 2);
 
     internal StratumRibbon(StratumBackstage backstage)
     {
@@ -51,7 +54,6 @@ public class StratumRibbon : Control
         SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
         BackColor = StratumTheme.WindowBack;
         ForeColor = StratumTheme.Text;
-        Padding = new Padding(0, Head, 0, 1);
         Height = Head + StratumRibbonGroup.Tall + 22;
         Tips.SetToolTip(search, "Type a command's name and press Enter to run it");
         search.KeyDown += (_, e) =>
@@ -335,7 +337,7 @@ public class StratumRibbonEditor : Control
     {
         Text = text;
         caption = new() { Text = text, AutoSize = false, TextAlign = ContentAlignment.MiddleLeft, ForeColor = StratumTheme.Text };
-        caption.SetBounds(0, 0, TextRenderer.MeasureText(text, Font).Width + 8, StratumRibbonGroup.Row);
+        caption.SetBounds(0, 0, Math.Max(70, TextRenderer.MeasureText(text, Font).Width + 8), StratumRibbonGroup.Row);
         spin = new() { Width = width, Left = caption.Width };
         spin.Top = Math.Max(0, (StratumRibbonGroup.Row - spin.Height) / 2);
         spin.ValueChanged += (_, _) => EditValueChanged?.Invoke(this, EventArgs.Empty);
