@@ -479,11 +479,3 @@ public class StratumBackstage : Control
         return base.ProcessCmdKey(ref msg, keyData);
     }
 }
-
-// TEMP until StratumTheme lands
-file static class StratumTheme
-{
-    public static readonly Color WindowBack = SystemColors.Control, EditorBack = SystemColors.Window, Text = SystemColors.ControlText,
-        DisabledText = SystemColors.GrayText, Border = SystemColors.ControlDark, Accent = SystemColors.Highlight,
-        Selection = Color.FromArgb(204, 228, 247), ButtonHover = SystemColors.ControlLight;
-}

@@ -38,9 +38,3 @@ public class StratumStatusPanel : Label
         AutoEllipsis = true;
     }
 }
-
-// TEMP until StratumTheme lands
-file static class StratumTheme
-{
-    public static readonly Color WindowBack = SystemColors.Control, Text = SystemColors.ControlText, Border = SystemColors.ControlDark;
-}
