@@ -29,6 +29,17 @@ public class StratumRibbonForm : StratumForm
         Ribbon.SendToBack();
         base.OnLoad(e);
     }
+
+    /// <summary>Escape closes the backstage.</summary>
+    protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+    {
+        if (keyData == Keys.Escape && Backstage.IsOpen)
+        {
+            Backstage.Close();
+            return true;
+        }
+        return base.ProcessCmdKey(ref msg, keyData);
+    }
 }
 
 /// <summary>The tab row (File, then a tab per page, the command search and the title bar items) over the chosen page.</summary>
@@ -54,6 +65,8 @@ public class StratumRibbon : Control
         SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
         BackColor = StratumTheme.WindowBack;
         ForeColor = StratumTheme.Text;
+        // The ribbon's words are set a little smaller than the window's, as ribbons have them.
+        Font = new Font(StratumTheme.Font.FontFamily, 9f);
         Height = Head + StratumRibbonGroup.Tall + 22;
         Tips.SetToolTip(search, "Type a command's name and press Enter to run it");
         search.KeyDown += (_, e) =>
@@ -170,11 +183,16 @@ public class StratumRibbonPage : Control
 
     protected override void OnLayout(LayoutEventArgs e)
     {
+        // Where the groups don't fit, they show their small buttons' images without the words,
+        // one group after another from the right, until they do.
+        int full = groups.Count;
+        while (full > 0 && groups.Select((g, i) => g.Arrange(i >= full)).Sum() + 2 > Width)
+            full--;
         int x = 2;
-        foreach (var group in groups)
+        for (int i = 0; i < groups.Count; i++)
         {
-            group.SetBounds(x, 0, group.Arrange(), Height);
-            x = group.Right;
+            groups[i].SetBounds(x, 0, groups[i].Arrange(i >= full), Height);
+            x = groups[i].Right;
         }
     }
 }
@@ -182,7 +200,7 @@ public class StratumRibbonPage : Control
 /// <summary>A captioned group of ribbon items, laid out in columns: a large button fills a column, small items stack three to one.</summary>
 public class StratumRibbonGroup : Control
 {
-    internal const int Row = 24, Tall = 3 * Row;
+    internal const int Row = 26, Tall = 3 * Row;
     readonly List<Control> items = [];
 
     public IReadOnlyList<Control> Items => items;
@@ -224,8 +242,8 @@ public class StratumRibbonGroup : Control
         return toggle;
     }
 
-    /// <summary>Places the items and returns the width they need.</summary>
-    internal int Arrange()
+    /// <summary>Places the items (compact: small buttons by their images alone) and returns the width they need.</summary>
+    internal int Arrange(bool compact)
     {
         int x = 4, y = 0, column = 0;
         foreach (var item in items)
@@ -238,6 +256,7 @@ public class StratumRibbonGroup : Control
                 y = 0;
                 column = 0;
             }
+            if (item is StratumRibbonButton button) button.Compact = compact;
             int w = item is StratumRibbonButton b ? b.Want() : item.PreferredSize.Width;
             if (item is StratumRibbonEditor) w = item.Width;
             int h = large ? Tall : Row;
@@ -258,51 +277,44 @@ public class StratumRibbonGroup : Control
     }
 }
 
-public class StratumRibbonButton : Button
+/// <summary>A ribbon button: a large one shows its image over its words, a small one beside them, or alone where the page is short of room.</summary>
+public class StratumRibbonButton : Control
 {
-    bool isChecked;
+    bool isChecked, hot;
+    internal bool Compact;
 
     public bool Large { get; }
     /// <summary>Starts a new column, set apart from the items before it.</summary>
     public bool BeginGroup { get; set; }
     /// <summary>A menu the button opens instead of running its click.</summary>
     public ContextMenuStrip? DropDown { get; set; }
+    public Image? Image { get; set { field = value; Invalidate(); } }
     public string? ToolTip { get; set { field = value; StratumRibbon.Tips.SetToolTip(this, value); } }
-
-    public bool Checked
-    {
-        get => isChecked;
-        set { isChecked = value; BackColor = value ? StratumTheme.Selection : Color.Empty; }
-    }
+    public bool Checked { get => isChecked; set { isChecked = value; Invalidate(); } }
 
     internal StratumRibbonButton(string text, bool large)
     {
         Text = text;
         Large = large;
-        // Never takes the focus, so the keys stay with the editor's shortcuts.
-        SetStyle(ControlStyles.Selectable, false);
+        // Never takes the focus, so the keys stay with the editor's shortcuts; every click is a click.
+        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
+        SetStyle(ControlStyles.Selectable | ControlStyles.StandardDoubleClick, false);
         TabStop = false;
-        FlatStyle = FlatStyle.Flat;
-        FlatAppearance.BorderSize = 0;
-        FlatAppearance.MouseOverBackColor = StratumTheme.ButtonHover;
-        ForeColor = StratumTheme.Text;
-        TextImageRelation = large ? TextImageRelation.ImageAboveText : TextImageRelation.ImageBeforeText;
-        ImageAlign = large ? ContentAlignment.TopCenter : ContentAlignment.MiddleLeft;
-        TextAlign = large ? ContentAlignment.TopCenter : ContentAlignment.MiddleLeft;
-        Padding = large ? new Padding(2, 4, 2, 0) : new Padding(2, 0, 2, 0);
     }
 
-    /// <summary>Width to show the text: a large button breaks it under the image.</summary>
+    /// <summary>Width to show the words: a large button breaks them under the image; a compact small one shows its image alone.</summary>
     internal int Want()
     {
         int Measure(string s) => TextRenderer.MeasureText(s, Font).Width;
         if (Large)
             return Math.Max(48, Math.Max(Text.Split(' ').Max(Measure), Measure(Text) / 2 + 8) + 14);
-        return Measure(Text) + (Image is null ? 14 : 36);
+        if (Compact && Image is not null)
+            return 26;
+        return Measure(Text) + (Image is null ? 14 : 32);
     }
 
     /// <summary>Runs the click also for a button on a page not shown.</summary>
-    public new void PerformClick()
+    public void PerformClick()
     {
         if (Enabled) OnClick(EventArgs.Empty);
     }
@@ -317,6 +329,47 @@ public class StratumRibbonButton : Button
     {
         base.OnTextChanged(e);
         Parent?.Parent?.PerformLayout();
+        Invalidate();
+    }
+
+    protected override void OnEnabledChanged(EventArgs e)
+    {
+        base.OnEnabledChanged(e);
+        Invalidate();
+    }
+
+    protected override void OnMouseEnter(EventArgs e)
+    {
+        base.OnMouseEnter(e);
+        hot = true;
+        Invalidate();
+    }
+
+    protected override void OnMouseLeave(EventArgs e)
+    {
+        base.OnMouseLeave(e);
+        hot = false;
+        Invalidate();
+    }
+
+    protected override void OnPaint(PaintEventArgs e)
+    {
+        var g = e.Graphics;
+        if (isChecked || hot && Enabled)
+            using (var back = new SolidBrush(isChecked ? StratumTheme.Selection : StratumTheme.ButtonHover))
+                g.FillRectangle(back, ClientRectangle);
+        int size = Large ? 32 : 16;
+        var at = Large ? new Point((Width - size) / 2, 3) : new Point(5, (Height - size) / 2);
+        if (Image is not null)
+        {
+            if (Enabled) g.DrawImage(Image, at.X, at.Y, size, size);
+            else ControlPaint.DrawImageDisabled(g, Image, at.X, at.Y, StratumTheme.EditorBack);
+        }
+        var colour = Enabled ? StratumTheme.Text : StratumTheme.DisabledText;
+        if (Large)
+            TextRenderer.DrawText(g, Text, Font, new Rectangle(2, 37, Width - 4, Height - 37), colour, TextFormatFlags.HorizontalCenter | TextFormatFlags.WordBreak);
+        else if (!Compact || Image is null)
+            TextRenderer.DrawText(g, Text, Font, new Rectangle(Image is null ? 7 : 26, 0, Width, Height), colour, TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine);
     }
 }
 
@@ -471,11 +524,5 @@ public class StratumBackstage : Control
         Visible = false;
         IsOpen = false;
         OpenChanged?.Invoke(this, EventArgs.Empty);
-    }
-
-    protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
-    {
-        if (keyData == Keys.Escape && IsOpen) { Close(); return true; }
-        return base.ProcessCmdKey(ref msg, keyData);
     }
 }
