@@ -23,7 +23,7 @@ internal sealed class ShortcutsDialog : IcoDialog
 		{
 			scroll.Controls.Add(new StratumLabel { Text = ToolInfo.Of(t).Item1, Location = new Point(4, y + 4), AutoSize = true });
 			var c = new StratumCombo { Location = new Point(220, y), Width = 120 };
-			foreach (var k in keyNames.Where(k => k != "Νο model")) c.Items.Add(k);
+			foreach (var k in keyNames) c.Items.Add(k);
 			// A current key that is not offered in the list selects the first entry instead.
 			c.SelectedItem = Naam(ToolKeys.Of(t)); if (c.SelectedIndex < 0) c.SelectedIndex = 0;
 			scroll.Controls.Add(c); combos[t] = c; y += 30;
