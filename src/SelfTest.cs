@@ -534,8 +534,8 @@ internal static class SelfTest {
         Check("Invert twice restores", Effects.Apply(Effects.Find("Invert"), Apply("Invert"), 24, 24, [], 0, null)
             .AsSpan().SequenceEqual(pic.Pixels));
         // The check accepts either an exact match or every pixel within a distance of 1.
-        Check("Neutral hue/saturation changes nothing", PixelDiff(Apply("Hue/Saturation", new double[4]), pic.Pixels) == 0
-            || Apply("Hue/Saturation", new double[4]).Zip(pic.Pixels).All(z => Painting.Distance(z.First, z.Second) <= 1));
+        Check("Neutral hue/saturation changes nothing", PixelDiff(Apply("Hue/Sat/Lightness", new double[4]), pic.Pixels) == 0
+            || Apply("Hue/Sat/Lightness", new double[4]).Zip(pic.Pixels).All(z => Painting.Distance(z.First, z.Second) <= 1));
         Check("Neutral brightness/contrast changes nothing", Apply("Brightness/Contrast", new double[2]).AsSpan().SequenceEqual(pic.Pixels));
         Check("Neutral levels change nothing", Apply("Levels", 0, 255, 1).AsSpan().SequenceEqual(pic.Pixels));
 
