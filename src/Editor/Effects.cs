@@ -128,7 +128,7 @@ internal static class Effects
             Smear(p, w, h, (int) v[0], v[1])),
 
         new("Emboss", "Detect/Effect", "Fixed 3x3 grey-centred convolution along the +45° diagonal.", [], (p, w, h, v, ink) =>
-            Convolve(p, w, h, [-2, -1, 0, -1, 1, 1, 0, 1, 2], 1, 0, true)),
+            Convolve(p, w, h, [-2, -1, 0, -1, 0, 1, 0, 1, 2], 1, 0, true)),
 
         new("Edge detect", "Detect/Effect", "Inverted Laplacian.", [], (p, w, h, v, ink) =>
             Map(Convolve(p, w, h, [-1, -1, -1, -1, 8, -1, -1, -1, -1], 1, 0, false), c => Pack(A(c), 255 - R(c), 255 - G(c), 255 - B(c)))),
