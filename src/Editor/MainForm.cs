@@ -1115,9 +1115,9 @@ internal sealed class MainForm : StratumRibbonForm
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         var size = dialog.Chosen;
         // The dialog's choice of source: 0 draws from the SVG at the larger side, 1 scales the
-        // largest image (fitted as a square for square sizes), 2 scales the open image, and
-        // anything else is blank. Choices 1 and 2 give a blank image when there is nothing to
-        // scale.
+        // largest image (fitted as a square for square sizes), 2 the smallest and 3 the one
+        // closest in width, and anything else is blank. Choices 1 to 3 give a blank image when
+        // there is nothing to scale.
         var made = dialog.From switch
         {
             0 => IconSets.Draw(null, current.Doc.SourceSvg, Math.Max(size.Width, size.Height)),
@@ -1126,8 +1126,8 @@ internal sealed class MainForm : StratumRibbonForm
                     ? Resample.FitSquare(l, size.Width, Resample.Method.Smooth)
                     : Resample.To(l, size.Width, size.Height, Resample.Method.Smooth))
                 : new IconImage(size.Width, size.Height, 32),
-            2 => current.Image is not null
-                ? Resample.To(current.Image, size.Width, size.Height, Resample.Method.Smooth)
+            2 or 3 => current.Doc.Images.OrderBy(i => dialog.From == 2 ? i.Width : Math.Abs(i.Width - size.Width)).FirstOrDefault() is { } near
+                ? Resample.To(near, size.Width, size.Height, Resample.Method.Smooth)
                 : new IconImage(size.Width, size.Height, 32),
             _ => new IconImage(size.Width, size.Height, 32),
         };
