@@ -507,7 +507,7 @@ public class StratumBackstage : Control
         page.Content.Focus();
     }
 
-    public void Open()
+    internal void Open()
     {
         if (IsOpen || Parent is null) return;
         Bounds = Parent.ClientRectangle;
