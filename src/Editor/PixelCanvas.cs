@@ -233,7 +233,6 @@ sealed class PixelCanvas : Control
         floatName = name;
         floatAt = at ?? new Point((image.Width - pasted.Width) / 2, (image.Height - pasted.Height) / 2);
         SelectionChanged?.Invoke();
-        Hint?.Invoke("Drag it where you want it — Enter or a click outside puts it down, Esc takes it away.");
         Invalidate();
     }
 
