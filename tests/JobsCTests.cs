@@ -5,7 +5,12 @@ using Lorledor.Ico.Model;
 
 namespace Lorledor.Ico.Tests;
 
+/// <summary>Run alone: Mono's clipboard waits on X events that windows on other threads take.</summary>
+[CollectionDefinition(nameof(JobsCTests), DisableParallelization = true)]
+public class JobsCAlone { }
+
 /// <summary>The clipboard, the screen, every tool and its options, undo, text and the keys, through the editor window.</summary>
+[Collection(nameof(JobsCTests))]
 public class JobsCTests
 {
     const int Red = unchecked((int)0xFFFF0000), Blue = unchecked((int)0xFF0000FF);
@@ -241,6 +246,7 @@ public class JobsCTests
     public void TextToolPastesTheWordsInASavedStyleWhereClicked()
     {
         using var w = Open(32);
+        w.Form.Canvas.Secondary = Color.Lime;
         var asked = Window.Answer<TextDialog>(d =>
         {
             Field<StratumTextBox>(d, "wordsBox").Text = "Hi";
