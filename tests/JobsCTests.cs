@@ -271,6 +271,8 @@ public class JobsCTests
     [Fact]
     public void TextStyleSavedIsOfferedAtOnce()
     {
+        // A test run keeps the style to the dialog, writing no file.
+        Program.TestRun = true;
         using var dialog = new TextDialog(Red, -1);
         var sizes = Field<StratumSpin>(dialog, "sizeSpin");
         sizes.Value = 20;
