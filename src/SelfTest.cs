@@ -370,26 +370,26 @@ internal static class SelfTest {
         var only = new IconImage(32, 32, 32);
         Array.Fill(only.Pixels, unchecked((int)0xFF2B6CB0));
         doc.Images.Add(only);
-        var missing = IconCheck.Run(doc).FirstOrDefault(f => f.Text.StartsWith("Missing sizes"));
+        var missing = IconCheck.Run(doc).FirstOrDefault(f => f.Text.StartsWith("Windows sets"));
         Check("Missing sizes found with a fix", missing?.Fix != null && missing.Text.Contains("16") && missing.Text.Contains("256"));
         // The fix must fill in every size of the set: the one 32px image plus seven more makes 8.
         missing!.Fix!(doc);
-        Check("Fix adds every size", doc.Images.Count == 8 && IconCheck.Run(doc).All(f => !f.Text.StartsWith("Missing sizes")));
+        Check("Fix adds every size", doc.Images.Count == 8 && IconCheck.Run(doc).All(f => !f.Text.StartsWith("Windows sets")));
         Check("256px stored as PNG", doc.Images.First(i => i.Width == 256).Png);
 
         var dark = new IconDocument(IconKind.Icon);
         var grey = new IconImage(16, 16, 32);
         Array.Fill(grey.Pixels, unchecked((int)0xFF282828));
         dark.Images.Add(grey);
-        Check("Dark icon flagged", IconCheck.Run(dark).Any(f => f.Text.Contains("dark taskbar")));
+        Check("Dark icon flagged", IconCheck.Run(dark).Any(f => f.Text.Contains("dark backgrounds")));
         // Dark grey must raise only the dark-taskbar finding.
-        Check("Dark icon not flagged for a light taskbar", !IconCheck.Run(dark).Any(f => f.Text.Contains("light taskbar")));
+        Check("Dark icon not flagged for a light taskbar", !IconCheck.Run(dark).Any(f => f.Text.Contains("light backgrounds")));
 
         var twice = new IconDocument(IconKind.Icon);
         twice.Images.Add(new IconImage(32, 32, 32));
         twice.Images.Add(new IconImage(32, 32, 32));
         // Two blank 32px images share a size, and the finding must offer a fix.
-        Check("Duplicate size found with a fix", IconCheck.Run(twice).Any(f => f.Text.Contains("Duplicate") && f.Fix != null));
+        Check("Duplicate size found with a fix", IconCheck.Run(twice).Any(f => f.Text.Contains("frames at") && f.Fix != null));
 
         var legacy = new IconDocument(IconKind.Icon);
         var many = Img(16, 3);
@@ -605,9 +605,9 @@ internal static class SelfTest {
                 square[x, y] = unchecked((int)0xFF282828);
         dark.Images.Add(square);
         // The outline arrives as a new layer at index 0, under the square.
-        IconCheck.Run(dark).First(f => f.Text.Contains("dark taskbar")).Fix!(dark);
+        IconCheck.Run(dark).First(f => f.Text.Contains("dark backgrounds")).Fix!(dark);
         Check("Dark-taskbar fix adds an outline layer", square.Layers.Count == 2 && square.Layers[0].Name == "Outline"
-            && !IconCheck.Run(dark).Any(f => f.Text.Contains("dark taskbar")));
+            && !IconCheck.Run(dark).Any(f => f.Text.Contains("dark backgrounds")));
 
         // Asked for 30px, the preview must show 30px drawn from the 32px image, the next size up.
         var (shown, source) = WindowsPreview.Pick(new IconDocument(IconKind.Icon) { Images = { Solid(32, -1), Solid(16, -1) } }, 30);

@@ -150,8 +150,9 @@ sealed class WindowsPreview : StratumForm
                 y += rowH + 30;
             }
             // Height follows the drawn rows so the scroll view reaches the last one; it is
-            // compared first so an unchanged height is not reassigned on every paint.
-            if (Height != y + 10) Height = y + 10;
+            // compared first so an unchanged height is not reassigned on every paint. A changed
+            // height paints again: Mono drops the paint during which the control was resized.
+            if (Height != y + 10) { Height = y + 10; Invalidate(); }
         }
 
         /// <summary>
