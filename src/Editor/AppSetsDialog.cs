@@ -84,6 +84,16 @@ sealed class AppSetsDialog : IcoDialog
 
         Label(scale, 14, 292, false, 530).ForeColor = StratumTheme.DisabledText;
         Label("Sizes the source does not reach are skipped, not enlarged blurred. Existing files are overwritten.", 14, 340, false, 530).ForeColor = StratumTheme.DisabledText;
+
+        // A wrapped explanation can take more lines than the room left under it (the background
+        // one always does): what follows it moves down by the overflow, and the dialog grows.
+        var stack = Controls.Cast<Control>().Where(c => c != Ok && c != Cancel).ToList();
+        for (int i = 0; i + 1 < stack.Count; i++)
+            if (stack[i] is StratumLabel { AutoSize: false } text && text.Bottom + 8 - stack[i + 1].Top is > 0 and var over)
+            {
+                foreach (Control c in stack.Skip(i + 1)) c.Top += over;
+                ClientSize += new Size(0, over);
+            }
     }
 
     /// <summary>
