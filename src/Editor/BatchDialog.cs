@@ -204,11 +204,11 @@ internal sealed class BatchDialog : StratumForm
         _bar.Maximum = of; _bar.Value = d; _status.Text = d + @" / " + of;
       } ) ), token ) );
       foreach (var r in results) _log.Items.Add( r );
-      // Results are classified by their first character: ✓, ● and § count as made, ⊘ as skipped, ⚠
-      // as failed. Anything else is logged but not counted.
+      // Results are classified by their first character, as Batch writes them: ✓, ● and § count as
+      // made, … as skipped, ✗ as failed. Anything else is logged but not counted.
       var made = results.Count( x => x.StartsWith( "✓" ) || x.StartsWith( "●" ) || x.StartsWith( "§" ) );
-      var skipped = results.Count( x => x.StartsWith( "⊘" ) );
-      var failed = results.Count( x => x.StartsWith( "⚠" ) );
+      var skipped = results.Count( x => x.StartsWith( "…" ) );
+      var failed = results.Count( x => x.StartsWith( "✗" ) );
       _status.Text = Localisation.Format("ext.batch.summary", made, skipped, failed);
     }
     finally { _cts = null; _build.Text = keep; }

@@ -160,17 +160,16 @@ internal static class Batch
                     case BatchMode.FixIcons:
                     {
                         var doc = IcoFile.Read(f);
-                        // Only these kinds of checks are fixed without asking. Every other
-                        // suggested fix is left out of batch runs.
-                        var fixes = IconCheck.Run(doc).Where(x => x.Fix != null &&
-                            (x.Text.StartsWith("Contains ") || x.FixText is "Uncrush 16-bit RGBA icons" or "Migrate pre-Vista PNG images in Windows icons")).ToList();
+                        // Only the problems (the red-X findings of the check) are fixed without
+                        // asking. Every other suggested fix is left out of batch runs.
+                        var fixes = IconCheck.Run(doc).Where(x => x.Fix != null && x.Level == FindingLevel.Problem).ToList();
                         // Nothing is written for an icon that needs no fix.
                         if (fixes.Count == 0) { report.Add("… nothing to fix in " + f); break; }
                         foreach (var a in fixes) a.Fix!(doc);
                         // In its own folder, a fixed copy under the same name would collide with the original.
                         // Runs without an output folder get a "Name (fixed).ico" sibling.
                         string dest = StepOutput(f, o.OutFolder != null ? Path.GetFileName(f) : stem + " (fixed)" + Path.GetExtension(f));
-                        Do(dest, () => IcoFile.Write(doc, dest), "Fixed: " + string.Join(", ", fixes.Select(x => x.FixText)) + ".");
+                        Do(dest, () => IcoFile.Write(doc, dest), "✓ Fixed: " + string.Join(", ", fixes.Select(x => x.FixText)) + ".");
                         break;
                     }
                 }
