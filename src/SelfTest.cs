@@ -957,12 +957,12 @@ internal static class SelfTest {
         // Rerunning leaves the finished icon alone.
         outcome = Batch.Run(new Batch.Options(BatchMode.GroupPictures, null, IconSets.Windows, false),
             Directory.GetFiles(folder, "*.png"), null, default);
-        Check("Rerun is harmless", outcome.Any(l => l.StartsWith("Left alone")));
+        Check("Rerun is harmless", outcome.Any(l => l.StartsWith("… skipped")));
 
         Batch.Run(new Batch.Options(BatchMode.FixIcons, null, IconSets.Windows, false),
             [Path.Combine(folder, "sizes.ico")], null, default);
-        // Fixing writes a new "_fixed" file, and the original icon keeps its 3 images.
-        icon = IcoFile.Read(Path.Combine(folder, "sizes_fixed.ico"));
+        // Fixing writes a new " (fixed)" file, and the original icon keeps its 3 images.
+        icon = IcoFile.Read(Path.Combine(folder, "sizes (fixed).ico"));
         Check("Fix sizes adds the missing sizes", icon.Images.Count == 8
             && IcoFile.Read(Path.Combine(folder, "sizes.ico")).Images.Count == 3);
 
