@@ -277,13 +277,16 @@ public class JobsBTests
         IcoFile.Write(Doc((32, 0xFF2B6CB0), (16, 0xFF2B6CB0)), Path.Combine(dir, "a.ico"));
         IcoFile.Write(Doc([.. IconSets.Windows.Select(s => (s, 0xFF2B6CB0u))]), Path.Combine(dir, "b.ico"));
         File.WriteAllText(Path.Combine(dir, "c.ico"), "bad");
-        // As the Batch button shows it.
+        // As the Batch button shows it, its build coming back through the window's messages.
+        var was = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         using var batch = new BatchDialog();
         batch.Show();
         Field<StratumRadioGroup>(batch, "_modes").SelectedIndex = (int)BatchMode.FixIcons;
         batch.AddPaths([dir]);
         typeof(BatchDialog).GetMethod("Build", Members)!.Invoke(batch, null);
         for (var until = DateTime.Now.AddSeconds(20); Field<object?>(batch, "_cts") != null && DateTime.Now < until;) Application.DoEvents();
+        SynchronizationContext.SetSynchronizationContext(was);
         Assert.Equal("1 made, 1 skipped, 1 failed.", Field<Label>(batch, "_status").Text);
         Assert.Equal([256, 64, 48, 40, 32, 24, 20, 16], IcoFile.Read(Path.Combine(dir, "a (fixed).ico")).Images.Select(i => i.Width));
         Assert.False(File.Exists(Path.Combine(dir, "b (fixed).ico")));
