@@ -1597,15 +1597,15 @@ internal sealed class MainForm : StratumRibbonForm
         var filters = effects.AddGroup("Filters");
         var edges = effects.AddGroup("Edges");
         var colour = effects.AddGroup("Colour");
-        // Effects in the Colour group go there, the five edge effects go to Edges, and the rest go
-        // to Filters. Those with settings get an ellipsis and open a dialog.
+        // The five edge effects go to Edges, the other Tone effects to Colour, and the rest go to
+        // Filters. Those with settings get an ellipsis and open a dialog.
         foreach (var a in Effects.All)
         {
             StratumRibbonGroup target;
-            if (a.Group == "Colour")
-                target = colour;
+            if (a.Name is "Drop shadow" or "Outer glow" or "Bevel" or "Outline" or "Emboss")
+                target = edges;
             else
-                target = a.Name is "Shadow" or "Glow" or "Bevel" or "Outline" or "Emboss" ? edges : filters;
+                target = a.Group == "Tone" ? colour : filters;
             target.AddButton(a.Name + (a.HasSettings ? "…" : ""), (_, _) => Tweak(a), false).ToolTip = a.Tip + ".";
         }
         filters.AddButton("Curves…", (_, _) => Curves(), false).ToolTip = "Reshape the brightness of each channel";
