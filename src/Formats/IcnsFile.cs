@@ -34,10 +34,10 @@ internal static class IcnsFile
     /// <summary>Classic RGB blocks: OSType mapped to pixel size and the OSType of their 8-bit mask block.</summary>
     private static readonly Dictionary<string, (int Size, string MaskTag)> ReadTags = new()
     {
-        ["icp4"] = (16, "mac-classic-16"),
-        ["icp5"] = (32, "mac-classic-32"),
-        ["icp6"] = (48, "mac-classic-48"),
-        ["ic07"] = (128, "ios7-128"),
+        ["is32"] = (16, "s8mk"),
+        ["il32"] = (32, "l8mk"),
+        ["ih32"] = (48, "h8mk"),
+        ["it32"] = (128, "t8mk"),
     };
 
     /// <summary>Pixel sizes of .icns images, largest first.</summary>
@@ -123,9 +123,9 @@ internal static class IcnsFile
             {
                 try
                 {
-                    // Only ic07 carries the 4-byte header. With no mask block, maskRaw is null and
+                    // Only it32 carries the 4-byte header. With no mask block, maskRaw is null and
                     // the pixels come out opaque.
-                    byWidth[size] = ReadClassic(raw, size, blocks.GetValueOrDefault(maskTag), hasHeader: tag == "ic07");
+                    byWidth[size] = ReadClassic(raw, size, blocks.GetValueOrDefault(maskTag), hasHeader: tag == "it32");
                 }
                 catch { }
             }
