@@ -47,10 +47,10 @@ public class JobsATests
 
     static Button Entry(Control stage, string text) => All(stage).OfType<Button>().First(b => b.Text == text);
 
-    /// <summary>Opens the backstage and clicks one of its commands.</summary>
+    /// <summary>Opens the backstage (a click on File, the ribbon's first head) and clicks one of its commands.</summary>
     static void Backstage(Window w, string command)
     {
-        w.Form.Backstage.Open();
+        typeof(Control).GetMethod("OnMouseDown", Inside)!.Invoke(w.Form.Ribbon, [new MouseEventArgs(MouseButtons.Left, 1, 10, 10, 0)]);
         Entry(w.Form.Backstage, command).PerformClick();
     }
 
