@@ -799,7 +799,7 @@ internal static class SelfTest {
         }
         Check("Taskbar preview opens", preview != null);
 
-        string project = Path.Combine(Dir, "editor.icoproj");
+        string project = Path.Combine(Dir, "editor.iconproj");
         ProjectFile.Write(form.Current, project);
         form.OpenPath(project);
         Application.DoEvents();
