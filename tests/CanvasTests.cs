@@ -1,4 +1,3 @@
-using System.Reflection;
 using Lorledor.Ico.Editor;
 using Lorledor.Ico.Model;
 
@@ -20,18 +19,11 @@ public class CanvasTests
         canvas.Show(doc, image, true);
     }
 
-    void Mouse(string what, Point pixel, MouseButtons button)
-    {
-        var at = canvas.ClientOf(pixel.X, pixel.Y);
-        typeof(Control).GetMethod("OnMouse" + what, BindingFlags.NonPublic | BindingFlags.Instance)!
-            .Invoke(canvas, [new MouseEventArgs(button, 1, at.X, at.Y, 0)]);
-    }
-
     void Drag(int x0, int y0, int x1, int y1, MouseButtons button = MouseButtons.Left)
     {
-        Mouse("Down", new(x0, y0), button);
-        Mouse("Move", new(x1, y1), button);
-        Mouse("Up", new(x1, y1), button);
+        Window.Mouse(canvas, "Down", canvas.ClientOf(x0, y0), button);
+        Window.Mouse(canvas, "Move", canvas.ClientOf(x1, y1), button);
+        Window.Mouse(canvas, "Up", canvas.ClientOf(x1, y1), button);
     }
 
     void Use(Tool tool, int x0, int y0, int x1, int y1)

@@ -4,6 +4,8 @@ using Lorledor.Ico.Editor;
 using Lorledor.Ico.Formats;
 using Lorledor.Ico.Model;
 
+using static Lorledor.Ico.Tests.Window;
+
 namespace Lorledor.Ico.Tests;
 
 /// <summary>
@@ -33,16 +35,6 @@ public class JobsATests
         return doc;
     }
 
-    /// <summary>Answers Mono's own file or folder dialog with <paramref name="path"/>, as typed in it.</summary>
-    static Func<Form?> AnswerPath(string path) => Window.Answer(f => f.GetType().Name == "DialogForm", f =>
-    {
-        var dialog = f.GetType().GetField("owner", Inside)!.GetValue(f);
-        if (dialog is FolderBrowserDialog folder) { folder.SelectedPath = path; return; }
-        object Part(string name) => typeof(FileDialog).GetField(name, Inside)!.GetValue(dialog);
-        ((ComboBox)Part("fileNameComboBox")).Text = path;
-        ((Button)Part("openSaveButton")).PerformClick();
-    });
-
     static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
 
     static Button Entry(Control stage, string text) => All(stage).OfType<Button>().First(b => b.Text == text);
@@ -53,8 +45,6 @@ public class JobsATests
         typeof(Control).GetMethod("OnMouseDown", Inside)!.Invoke(w.Form.Ribbon, [new MouseEventArgs(MouseButtons.Left, 1, 10, 10, 0)]);
         Entry(w.Form.Backstage, command).PerformClick();
     }
-
-    static string Hint(Window w) => w.Get<StratumStatusPanel>("statusHint").Text;
 
     [Fact]
     public void StartBuildsTheRibbonBackstageTabsAndPanels()
@@ -193,7 +183,7 @@ public class JobsATests
         AnswerPath(ico);
         Assert.True((bool)w.Call("Save", open, false)!);
         Assert.Equal([256, 32, 16], IcoFile.Read(ico).Images.Select(i => i.Width));
-        Assert.EndsWith("1 image over 256 pixels left out", Hint(w));
+        Assert.EndsWith("1 image over 256 pixels left out", w.Hint);
         Assert.False(doc.Dirty);
         Assert.Equal(4, doc.Images.Count);
 

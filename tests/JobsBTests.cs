@@ -4,6 +4,8 @@ using Lorledor.Ico.Editor;
 using Lorledor.Ico.Formats;
 using Lorledor.Ico.Model;
 
+using static Lorledor.Ico.Tests.Window;
+
 namespace Lorledor.Ico.Tests;
 
 /// <summary>
@@ -14,13 +16,6 @@ namespace Lorledor.Ico.Tests;
 public class JobsBTests
 {
     const BindingFlags Members = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
-
-    static string Folder()
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "lorledor-tests", Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
 
     static string Here([CallerFilePath] string here = "") => Path.GetDirectoryName(here)!;
 
@@ -47,22 +42,7 @@ public class JobsBTests
         return doc;
     }
 
-    static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, Members)!.GetValue(o)!;
-
-    static string Hint(Window w) => w.Get<Control>("statusHint").Text;
-
     static IEnumerable<IconDocument> Docs(Window w) => w.Get<System.Collections.IEnumerable>("open").Cast<object>().Select(o => Field<IconDocument>(o, "Doc"));
-
-    /// <summary>Answers Mono's next file dialog with a path, through its own Open button.</summary>
-    static Func<Form?> AnswerFile(string path) => Window.Answer(f => f.GetType().Name == "DialogForm" && f.AcceptButton != null, f =>
-    {
-        f.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
-        ((Button)f.AcceptButton).PerformClick();
-    });
-
-    /// <summary>Answers Mono's next folder browser with a folder.</summary>
-    static Func<Form?> AnswerFolder(string path) => Window.Answer(f => f.Controls.OfType<TreeView>().Any(), f =>
-        Field<FolderBrowserDialog>(f.Controls.OfType<TreeView>().Single(), "parentDialog").SelectedPath = path);
 
     [Fact]
     public void LiftsEveryGroupChosenInAProgramOpenedAsAFile()
@@ -94,7 +74,7 @@ public class JobsBTests
         {
             var tiles = Field<Control>(d, "_tiles");
             tiles.GetType().GetMethod("OnKeyDown", Members)!.Invoke(tiles, [new KeyEventArgs(Keys.Control | Keys.A)]);
-            AnswerFolder(dir);
+            AnswerPath(dir);
             typeof(ExtractDialog).GetMethod("SaveAs", Members)!.Invoke(d, null);
         }, DialogResult.Cancel);
         w.Form.OpenPath(dll);
@@ -111,7 +91,7 @@ public class JobsBTests
         string text = Path.Combine(dir, "notes.dll");
         File.WriteAllText(text, "not a program");
         using var w = new Window();
-        AnswerFile(text);
+        AnswerPath(text);
         var refused = Window.AnswerMessage();
         w.Call("PickIconFile", [null]);
         Assert.Equal("notes.dll is not a program, a library or an icon library.", refused());
@@ -131,7 +111,7 @@ public class JobsBTests
         w.Call("Add", Doc((32, 0xFF112233), (16, 0xFF445566)), false);
 
         // As the dialog comes up: replace APPICON, in a copy named beside the program.
-        AnswerFile(dll);
+        AnswerPath(dll);
         Window.Answer<ProgramDialog>(_ => { });
         w.Call("WriteIntoProgram");
         string copy = Path.Combine(dir, "app.icons.dll");
@@ -143,12 +123,12 @@ public class JobsBTests
         Assert.Equal(original, File.ReadAllBytes(dll));
 
         // Added as a new icon into the program itself, which is copied to app.dll.bak first.
-        AnswerFile(dll);
+        AnswerPath(dll);
         Window.Answer<ProgramDialog>(d => { Field<ListBox>(d, "list").SelectedIndex = 0; Field<StratumRadioGroup>(d, "destination").SelectedIndex = 1; });
         w.Call("WriteIntoProgram");
         Assert.Equal(["APPICON", "7", "8", "5"], ResourceIcons.Read(dll).Select(g => g.Name));
         Assert.Equal(original, File.ReadAllBytes(dll + ".bak"));
-        Assert.Equal("Added icon 8 to app.dll — Explorer may take a moment to show it; the original is kept as app.dll.bak.", Hint(w));
+        Assert.Equal("Added icon 8 to app.dll — Explorer may take a moment to show it; the original is kept as app.dll.bak.", w.Hint);
     }
 
     [Fact]
@@ -158,7 +138,7 @@ public class JobsBTests
         string dll = Dll(dir, resources: false);
         using var w = new Window();
         w.Call("Add", Doc((16, 0xFF112233)), false);
-        AnswerFile(dll);
+        AnswerPath(dll);
         Window.Answer<ProgramDialog>(_ => { });
         var message = Window.AnswerMessage();
         w.Call("WriteIntoProgram");
@@ -166,7 +146,7 @@ public class JobsBTests
         Assert.False(File.Exists(Path.Combine(dir, "app.icons.dll")));
 
         File.WriteAllText(dll + ".bak", "an older backup");
-        AnswerFile(dll);
+        AnswerPath(dll);
         Window.Answer<ProgramDialog>(d => Field<StratumRadioGroup>(d, "destination").SelectedIndex = 1);
         message = Window.AnswerMessage();
         w.Call("WriteIntoProgram");
@@ -202,14 +182,14 @@ public class JobsBTests
         w.Call("ExportAppSets");
         // The explanation above the background choice wraps clear of it.
         Assert.True(clear);
-        Assert.StartsWith($"13 files written to {sets} — enlarged for 72 (upscaled from 64)", Hint(w));
+        Assert.StartsWith($"13 files written to {sets} — enlarged for 72 (upscaled from 64)", w.Hint);
         Assert.Equal(192, Pictures.ReadPictureWhole(Path.Combine(sets, "android", "mipmap-xxxhdpi", "ic_launcher_round.png")).Width);
         var store = Pictures.ReadPictureWhole(Path.Combine(sets, "ios", "AppIcon.appiconset", "Icon-1024.png"));
         Assert.Equal(Painting.Over(Color.Blue.ToArgb(), unchecked((int)0x80FF0000), 1), store[512, 512]);
 
         Export(false, true);
         w.Call("ExportAppSets");
-        Assert.Equal($"0 files written to {sets} — 2 already there, left alone.", Hint(w));
+        Assert.Equal($"0 files written to {sets} — 2 already there, left alone.", w.Hint);
     }
 
     [Fact]
@@ -219,17 +199,17 @@ public class JobsBTests
         File.WriteAllText(ini, "[.ShellClassInfo]\r\nIconFile=old.ico\r\nIconIndex=3\r\nInfoTip=Kept\r\n[ViewState]\r\nMode=4\r\n");
         using var w = new Window();
         w.Call("Add", Doc((512, 0xFF00FF00), (32, 0xFF0000FF)), false);
-        AnswerFolder(dir);
+        AnswerPath(dir);
         w.Call("OnMakeIconFolder", false);
-        Assert.Equal($"{Path.GetFileName(dir)} now uses folder.ico as its icon", Hint(w));
+        Assert.Equal($"{Path.GetFileName(dir)} now uses folder.ico as its icon", w.Hint);
         // The old IconFile and IconIndex give way to IconResource, under the section's header; the
         // 512 px image has no place in an .ico.
         Assert.Equal(["[.ShellClassInfo]", "IconResource=folder.ico,0", "InfoTip=Kept", "[ViewState]", "Mode=4"], File.ReadAllLines(ini));
         Assert.Equal([32], IcoFile.Read(ico).Images.Select(i => i.Width));
 
-        AnswerFolder(dir);
+        AnswerPath(dir);
         w.Call("OnMakeIconFolder", true);
-        Assert.Equal("Custom icon removed", Hint(w));
+        Assert.Equal("Custom icon removed", w.Hint);
         Assert.False(File.Exists(ico));
         Assert.Equal(["[.ShellClassInfo]", "InfoTip=Kept", "[ViewState]", "Mode=4"], File.ReadAllLines(ini));
         new DirectoryInfo(dir).Attributes &= ~FileAttributes.ReadOnly;

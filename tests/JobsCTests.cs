@@ -3,6 +3,8 @@ using Lorledor.Ico.Editor;
 using Lorledor.Ico.Formats;
 using Lorledor.Ico.Model;
 
+using static Lorledor.Ico.Tests.Window;
+
 namespace Lorledor.Ico.Tests;
 
 /// <summary>Run alone: Mono's clipboard waits on X events that windows on other threads take.</summary>
@@ -29,16 +31,10 @@ public class JobsCTests
         return w;
     }
 
-    static void Click(Window w, string text) =>
-        w.Form.Ribbon.Pages.SelectMany(p => p.Groups).SelectMany(g => g.Items).OfType<StratumRibbonButton>().Single(b => b.Text == text).PerformClick();
-
-    static void Mouse(Control c, string what, Point at, MouseButtons button = MouseButtons.Left) =>
-        typeof(Control).GetMethod("OnMouse" + what, Hidden)!.Invoke(c, [new MouseEventArgs(button, 1, at.X, at.Y, 0)]);
-
     /// <summary>A drag on the canvas from one image pixel to another, with the tool its ribbon button chooses.</summary>
     static void Drag(Window w, string tool, int x0, int y0, int x1, int y1)
     {
-        Click(w, tool);
+        w.Click(tool);
         var canvas = w.Form.Canvas;
         Mouse(canvas, "Down", canvas.ClientOf(x0, y0));
         Mouse(canvas, "Move", canvas.ClientOf(x1, y1));
@@ -47,10 +43,6 @@ public class JobsCTests
 
     static bool Key(Window w, Keys keys) => (bool)w.Call("ProcessCmdKey", new Message(), keys)!;
 
-    static string Hint(Window w) => w.Get<StratumStatusPanel>("statusHint").Text;
-
-    static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, Hidden)!.GetValue(o)!;
-
     [Fact]
     public void CutPastesBackWhereItIsPutAndPastesAsANewIcon()
     {
@@ -58,17 +50,17 @@ public class JobsCTests
         var img = w.Image!;
         for (int i = 0; i < 4; i++) img[2 + i, 2] = img[2, 2 + i] = Red;
         Drag(w, "Rectangular Select", 2, 2, 5, 5);
-        Click(w, "Cut");
+        w.Click("Cut");
         Assert.True(img.IsEmpty);
-        Click(w, "Paste");
+        w.Click("Paste");
         Assert.True(w.Form.Canvas.Floating);
         // Choosing another tool puts the paste down, in the middle of the picture.
-        Click(w, "Pencil");
+        w.Click("Pencil");
         Assert.Equal(new Rectangle(6, 6, 4, 4), img.ContentBounds());
         Assert.Equal(Red, img[9, 6]);
         Assert.Equal(0, img[9, 9]);
         Assert.Equal(["Paste", "Delete"], w.Doc!.History);
-        Click(w, "Paste as a new icon");
+        w.Click("Paste as a new icon");
         Assert.Equal(2, w.Form.OpenCount);
         Assert.Equal("Made from a pasted image", w.Doc!.Origin);
         Assert.Equal(IconSets.Windows.OrderBy(s => s), w.Doc.Images.Select(i => i.Width).OrderBy(s => s));
@@ -79,8 +71,8 @@ public class JobsCTests
     {
         using var w = new Window();
         Clipboard.Clear();
-        Click(w, "Paste");
-        Assert.Equal("There is no image on the clipboard", Hint(w));
+        w.Click("Paste");
+        Assert.Equal("There is no image on the clipboard", w.Hint);
         Assert.Equal(0, w.Form.OpenCount);
         // A wide picture copied as a PNG (Mono's clipboard gives back no plain bitmap).
         using (var wide = new Bitmap(64, 32))
@@ -92,11 +84,11 @@ public class JobsCTests
             data.SetData("PNG", false, new MemoryStream(png.ToArray()));
             Clipboard.SetDataObject(data, true);
         }
-        Click(w, "Paste");
+        w.Click("Paste");
         Assert.Equal(1, w.Form.OpenCount);
         w.Form.Pick(w.Doc!.Images.Single(i => i.Width == 16));
-        Click(w, "Paste");
-        Assert.Equal("Fitted into the icon — the picture pasted was bigger", Hint(w));
+        w.Click("Paste");
+        Assert.Equal("Fitted into the icon — the picture pasted was bigger", w.Hint);
         w.Form.Canvas.Drop();
         Assert.Equal(Red, w.Image![8, 8]);
     }
@@ -107,17 +99,17 @@ public class JobsCTests
         using var w = new Window();
         // A click picks nothing, and nothing happens.
         Window.Answer<ScreenPicker>(p => { Mouse(p, "Down", new(5, 5)); Mouse(p, "Up", new(5, 5)); });
-        Click(w, "From the screen");
+        w.Click("From the screen");
         Assert.Equal(0, w.Form.OpenCount);
         var picked = Window.Answer<ScreenPicker>(p => { Mouse(p, "Down", new(10, 10)); Mouse(p, "Move", new(29, 29)); Mouse(p, "Up", new(29, 29)); });
-        Click(w, "From the screen");
+        w.Click("From the screen");
         Assert.NotNull(picked());
         Assert.Equal("Made from the screen", w.Doc!.Origin);
         w.Form.Pick(w.Doc.Images.Single(i => i.Width == 32));
         Window.Answer<ScreenPicker>(p => { Mouse(p, "Down", new(10, 10)); Mouse(p, "Move", new(29, 29)); Mouse(p, "Up", new(29, 29)); });
-        Click(w, "From the screen");
+        w.Click("From the screen");
         Assert.True(w.Form.Canvas.Floating);
-        Assert.Equal("Taken from the screen — 20×20, ready to put where you want it", Hint(w));
+        Assert.Equal("Taken from the screen — 20×20, ready to put where you want it", w.Hint);
     }
 
     [Fact]
@@ -126,12 +118,12 @@ public class JobsCTests
         using var w = Open();
         var img = w.Image!;
         w.Form.Canvas.Secondary = Color.Blue;
-        Click(w, "Outline and filled");
+        w.Click("Outline and filled");
         w.Get<StratumRibbonEditor>("sizeEdit").EditValue = 2m;
         w.Get<StratumRibbonToggle>("smooth").Checked = false;
         Drag(w, "Rectangle", 1, 1, 8, 8);
         Assert.Equal([Red, Red, Blue, Blue, Blue, Blue, Red, Red], Enumerable.Range(1, 8).Select(x => img[x, 4]));
-        Click(w, "Filled");
+        w.Click("Filled");
         w.Get<StratumRibbonEditor>("cornerEdit").EditValue = 3m;
         Drag(w, "Rounded Rectangle", 9, 9, 15, 15);
         Assert.Equal(0, img[9, 9]);
@@ -164,7 +156,7 @@ public class JobsCTests
     {
         using var w = Open(16);
         Window.Answer<GradientDialog>(d => Field<StratumList>(d, "list").SelectedIndex = 0);
-        Click(w, "Where");
+        w.Click("Where");
         Assert.Equal(Tool.Gradient, w.Form.Canvas.Tool);
         Assert.Equal("Gradient: Blue banded", w.Get<StratumRibbonButton>("gradientButton").Text);
         w.Get<StratumRibbonToggle>("radialGrad").Checked = true;
@@ -185,10 +177,10 @@ public class JobsCTests
         var img = w.Image!;
         int grey = unchecked((int)0xFF808080);
         img.SetPixels(Enumerable.Repeat(grey, 256).ToArray());
-        Click(w, "Mirror down");
+        w.Click("Mirror down");
         Drag(w, "Pencil", 3, 2, 3, 2);
         Assert.Equal(Red, img[3, 13]);
-        Click(w, "Mirror down");
+        w.Click("Mirror down");
         w.Get<StratumRibbonEditor>("sizeEdit").EditValue = 3m;
         Drag(w, "Darken", 1, 8, 14, 8);
         Assert.True((img[5, 8] & 0xFF) < 0x80);
@@ -229,15 +221,15 @@ public class JobsCTests
         Assert.Equal(Red, w.Image![1, 1]);
         Assert.Equal(0, w.Image[2, 1]);
         Assert.Equal(2, history.Items.Count);
-        Click(w, "Redo");
+        w.Click("Redo");
         Assert.Equal(Red, w.Image![2, 1]);
         Key(w, Keys.Control | Keys.Z);
         Key(w, Keys.Control | Keys.Y);
         Assert.Equal(Red, w.Image![2, 1]);
-        Assert.Equal("Redone: Pencil", Hint(w));
+        Assert.Equal("Redone: Pencil", w.Hint);
         // An undo with something floating takes it away and leaves the history as it was.
         w.Form.Canvas.PasteFloating(new IconImage(2, 2), null, "Paste");
-        Click(w, "Undo");
+        w.Click("Undo");
         Assert.False(w.Form.Canvas.Floating);
         Assert.Equal(2, w.Doc!.History.Count);
     }
@@ -255,7 +247,7 @@ public class JobsCTests
         });
         Drag(w, "Text", 3, 4, 3, 4);
         Assert.NotNull(asked());
-        Click(w, "Pencil");
+        w.Click("Pencil");
         var img = w.Image!;
         Assert.Equal(new Point(3, 4), img.ContentBounds().Location);
         // The style outlines the red words in white.
@@ -292,11 +284,11 @@ public class JobsCTests
             // Brush on P clashes with the pencil: told, and nothing saved.
             var told = Window.AnswerMessage();
             Window.Answer<ShortcutsDialog>(d => { Combo(d, Tool.Brush).SelectedItem = "P"; ((Button)Field<StratumButton>(d, "Ok")).PerformClick(); }, DialogResult.Cancel);
-            Click(w, "Shortcuts…");
+            w.Click("Shortcuts…");
             Assert.StartsWith("P is used by: Pencil, Brush", told());
             Assert.Equal(Keys.B, ToolKeys.Of(Tool.Brush));
             Window.Answer<ShortcutsDialog>(d => { Combo(d, Tool.Brush).SelectedItem = "7"; ((Button)Field<StratumButton>(d, "Ok")).PerformClick(); });
-            Click(w, "Shortcuts…");
+            w.Click("Shortcuts…");
             Assert.Equal(Keys.D7, ToolKeys.Of(Tool.Brush));
             Assert.Equal(Keys.None, ToolKeys.Of(Tool.Smudge));
             Assert.EndsWith("(7)", w.Get<Dictionary<Tool, StratumRibbonButton>>("toolButtons")[Tool.Brush].ToolTip);

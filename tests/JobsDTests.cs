@@ -3,6 +3,8 @@ using Lorledor.Ico.Editor;
 using Lorledor.Ico.Formats;
 using Lorledor.Ico.Model;
 
+using static Lorledor.Ico.Tests.Window;
+
 namespace Lorledor.Ico.Tests;
 
 /// <summary>Sizes, layers, depth and kind, turning, colours, effects and curves, through the editor window.</summary>
@@ -13,17 +15,6 @@ public class JobsDTests
     const int Red = unchecked((int)0xFFFF0000), Blue = unchecked((int)0xFF2060C0), Green = unchecked((int)0xFF00FF00);
     const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Instance;
 
-    static string Temp(string name)
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "lorledor-tests", Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        return Path.Combine(dir, name);
-    }
-
-    /// <summary>Clicks the ribbon button with that text, on whichever page it is.</summary>
-    static void Click(Window w, string text) =>
-        w.Form.Ribbon.Pages.SelectMany(p => p.Groups).SelectMany(g => g.Items).OfType<StratumRibbonButton>().Single(b => b.Text == text).PerformClick();
-
     /// <summary>A window with a document open in it, drawn from the SVG at these sizes.</summary>
     static Window Open(params int[] sizes)
     {
@@ -31,11 +22,6 @@ public class JobsDTests
         w.Call("Add", IconSets.Make(null, Svg, sizes), false);
         return w;
     }
-
-    static void Mouse(Control c, string what, Point at, MouseButtons button = MouseButtons.Left) =>
-        typeof(Control).GetMethod("OnMouse" + what, Hidden)!.Invoke(c, [new MouseEventArgs(button, 1, at.X, at.Y, 0)]);
-
-    static string Hint(Window w) => w.Get<StratumStatusPanel>("statusHint").Text;
 
     static T Inner<T>(Control c, string type) where T : Control => c.Controls.OfType<T>().First(x => x.GetType().Name == type);
 
@@ -48,21 +34,21 @@ public class JobsDTests
         w.Form.OpenPath(svg);
         var doc = w.Doc!;
         Assert.Equal(32, w.Image!.Width);
-        Click(w, "Remove this size");
+        w.Click("Remove this size");
         Assert.DoesNotContain(doc.Images, i => i.Width == 32);
-        Click(w, "Add the sizes you lack");
+        w.Click("Add the sizes you lack");
         Assert.True(doc.Images.Single(i => i.Width == 32).FromSource);
         // Double on the 40 offers 80, scaled from the size closest to it, the 64.
         w.Form.Pick(doc.Images.Single(i => i.Width == 40));
         var asked = Window.Answer<AddSizeDialog>(d => ((StratumRadioGroup)typeof(AddSizeDialog).GetField("_from", Hidden)!.GetValue(d)!).SelectedIndex = 3);
-        Click(w, "Double");
+        w.Click("Double");
         Assert.NotNull(asked());
         Assert.Equal(80, w.Image.Width);
         Assert.Equal(Blue, w.Image[60, 60]);
         File.WriteAllText(svg, Svg.Replace("#2060c0", "#00ff00"));
-        Click(w, "Drawing from the picture");
+        w.Click("Drawing from the picture");
         Assert.Equal(Green, doc.Images.Single(i => i.Width == 32)[20, 20]);
-        Assert.Equal("8 sizes redrawn from mark.svg", Hint(w));
+        Assert.Equal("8 sizes redrawn from mark.svg", w.Hint);
         Assert.Equal(["Refresh from mark.svg", "Add 80×80", "Add 32", "Remove 32x32"], doc.History);
     }
 
@@ -71,8 +57,8 @@ public class JobsDTests
     {
         using var w = Open(16);
         var doc = w.Doc!;
-        Click(w, "Remove this size");
-        Assert.Equal("An icon needs at least one size", Hint(w));
+        w.Click("Remove this size");
+        Assert.Equal("An icon needs at least one size", w.Hint);
         // A drawing that has gone from its place is told about, and nothing changes.
         w.Doc!.SourceSvgPath = Temp("gone.svg");
         var told = Window.AnswerMessage();
@@ -81,7 +67,7 @@ public class JobsDTests
         // Without the SVG the largest size can't be made again from anything.
         doc.SourceSvg = null;
         w.Form.Remake(doc.Images[0]);
-        Assert.StartsWith("Nothing of a larger size", Hint(w));
+        Assert.StartsWith("Nothing of a larger size", w.Hint);
         Assert.Empty(doc.History);
 
         // A green 16 and a red 48: the dialog (no SVG, so no Source item) scales the one it names.
@@ -127,15 +113,15 @@ public class JobsDTests
     {
         using var w = Open(32, 16);
         var img = w.Image!;
-        Click(w, "New layer");
+        w.Click("New layer");
         Assert.Equal(("Layer 2", 1), (img.Active.Name, img.ActiveIndex));
         for (int y = 0; y < 4; y++) for (int x = 0; x < 4; x++) img.Edit[y * 32 + 28 + x] = Green;
         img.MarkChanged();
-        Click(w, "Copy to every size");
+        w.Click("Copy to every size");
         var other = w.Doc!.Images.Single(i => i.Width == 16);
         Assert.Equal(["Artwork", "Layer 2"], other.Layers.Select(l => l.Name));
         Assert.Equal(Green, other.Layers[1].Pixels[16 + 15]);
-        Click(w, "Flatten");
+        w.Click("Flatten");
         Assert.Single(img.Layers);
         Assert.Equal((Green, Blue), (img[29, 1], img[20, 20]));
         Assert.Equal(["Flatten 2 layers", "Copy Layer 2 to 1 sizes", "New layer"], w.Doc.History);
@@ -160,11 +146,11 @@ public class JobsDTests
         // Merging onto a hidden layer keeps only what was on top.
         Do("MergeDown");
         Assert.Equal((1, 0, Green, true), (img.Layers.Count, img.Layers[0].Pixels[0], img.Layers[0].Pixels[1], img.Layers[0].Visible));
-        Click(w, "Flatten");
+        w.Click("Flatten");
         Assert.Equal(["Merge \"Layer 2\" down", "New layer", "Clear layer"], w.Doc!.History);
         // No other size to copy to.
-        Click(w, "Copy to every size");
-        Assert.Equal("There are no other sizes to copy the layer to", Hint(w));
+        w.Click("Copy to every size");
+        Assert.Equal("There are no other sizes to copy the layer to", w.Hint);
     }
 
     [Fact]
@@ -173,25 +159,25 @@ public class JobsDTests
         using var w = Open(32);
         var img = w.Image!;
         var buttons = w.Get<List<(StratumRibbonButton Button, int Bits)>>("depth8Buttons");
-        Click(w, "PNG");
+        w.Click("PNG");
         Assert.True(img.Png);
         // Going below 32 bits gives up the PNG, which then can't be had.
-        Click(w, "8");
+        w.Click("8");
         Assert.Equal((8, false), (img.Bits, img.Png));
         Assert.False(w.Get<StratumRibbonButton>("pngButton").Enabled);
         Assert.Equal([8], buttons.Where(b => b.Button.Checked).Select(b => b.Bits));
-        Click(w, "True");
-        Click(w, "PNG");
+        w.Click("True");
+        w.Click("PNG");
         Assert.Equal([32], buttons.Where(b => b.Button.Checked).Select(b => b.Bits));
 
-        Click(w, "Cursor");
+        w.Click("Cursor");
         var canvas = w.Get<PixelCanvas>("canvas");
         Assert.Equal((IconKind.Cursor, Tool.Hotspot), (w.Doc!.Kind, canvas.Tool));
         Mouse(canvas, "Down", canvas.ClientOf(5, 6));
         Mouse(canvas, "Up", canvas.ClientOf(5, 6));
         Assert.Equal(new Point(5, 6), img.Hotspot);
         Assert.EndsWith("hot spot 5, 6", w.Get<StratumStatusPanel>("statusBits").Text);
-        Click(w, "Icon");
+        w.Click("Icon");
         Assert.Equal(IconKind.Icon, w.Doc.Kind);
         Assert.Equal(7, w.Doc.History.Count);
     }
@@ -207,20 +193,20 @@ public class JobsDTests
         img.Layers[1].Pixels[1] = Green;
         doc.Images.Add(img);
         w.Call("Add", doc, false);
-        Click(w, "Turn right");
+        w.Click("Turn right");
         Assert.Equal((Red, Green), (w.Image!.Layers[0].Pixels[15], w.Image.Layers[1].Pixels[16 + 15]));
-        Click(w, "Turn left");
-        Click(w, "Flip down");
+        w.Click("Turn left");
+        w.Click("Flip down");
         Assert.Equal((Red, Green), (w.Image!.Layers[0].Pixels[15 * 16], w.Image.Layers[1].Pixels[15 * 16 + 1]));
         // With a selection only the active layer's selected pixels flip.
         var canvas = w.Get<PixelCanvas>("canvas");
         canvas.Tool = Tool.Select;
         Mouse(canvas, "Down", canvas.ClientOf(0, 12));
         Mouse(canvas, "Up", canvas.ClientOf(3, 15));
-        Click(w, "Flip across");
+        w.Click("Flip across");
         Assert.Equal((Red, Green), (w.Image!.Layers[0].Pixels[15 * 16 + 3], w.Image.Layers[1].Pixels[15 * 16 + 1]));
         canvas.ClearSelection(true);
-        Click(w, "Fit the drawing");
+        w.Click("Fit the drawing");
         // Under 32 pixels there is no margin: the 3x1 drawing fills the width.
         Assert.Equal((0, 16), (w.Image!.ContentBounds().Left, w.Image.ContentBounds().Width));
         Assert.Equal(["Fit the drawing", "Flip across", "Flip down", "Turn left", "Turn right"], w.Doc!.History);
@@ -236,18 +222,18 @@ public class JobsDTests
         // Every image: the red corner of both sizes turns green.
         var reds = w.Doc!.Images.Sum(i => i.Pixels.Count(p => p == Red));
         Window.Answer<ReplaceColourDialog>(d => d.Controls.OfType<StratumRadioGroup>().Single().SelectedIndex = 1);
-        Click(w, "Every colour");
-        Assert.Equal($"{reds} pixels recoloured in every one of the 2 sizes.", Hint(w));
+        w.Click("Every colour");
+        Assert.Equal($"{reds} pixels recoloured in every one of the 2 sizes.", w.Hint);
         Assert.Equal(Green, w.Doc.Images[1][1, 1]);
         var greens = w.Image!.Pixels.Count(p => p == Green);
         canvas.Primary = Color.Lime;
-        Click(w, "Erase the colour");
-        Assert.Equal($"{greens} pixels made transparent.", Hint(w));
+        w.Click("Erase the colour");
+        Assert.Equal($"{greens} pixels made transparent.", w.Hint);
         Assert.Equal((0, Green), (w.Image[1, 1], w.Doc.Images[1][1, 1]));
         canvas.Tool = Tool.Select;
         Mouse(canvas, "Down", canvas.ClientOf(10, 10));
         Mouse(canvas, "Up", canvas.ClientOf(11, 11));
-        Click(w, "Delete");
+        w.Click("Delete");
         Assert.Equal(0, w.Image[11, 11]);
         Assert.Equal(Blue, w.Image[12, 12]);
 
@@ -256,7 +242,7 @@ public class JobsDTests
         Mouse(colours.Controls.OfType<Control>().Where(c => c.GetType().Name == "SwatchGrid").ElementAt(1), "Down", new(2, 2));
         Assert.Equal(Color.Black.ToArgb(), canvas.Primary.ToArgb());
         // An 8-bit image's palette: left picks a colour, right replaces it with the primary.
-        Click(w, "8");
+        w.Click("8");
         var grid = Inner<Control>(w.Get<PalettePanel>("palettePanel"), "Grid");
         Mouse(grid, "Down", new(8, 6));
         var picked = canvas.Primary.ToArgb();
@@ -272,21 +258,21 @@ public class JobsDTests
     {
         using var w = Open(32, 16);
         var img = w.Image!;
-        Click(w, "Invert");
+        w.Click("Invert");
         Assert.Equal(unchecked((int)0xFFDF9F3F), img[20, 20]);
         // Cancelled, the picture is as it was and nothing is recorded.
         Window.Answer<AdjustDialog>(d => d.Controls.OfType<Slider>().First().Value = 100, DialogResult.Cancel);
-        Click(w, "Hue/Sat/Lightness…");
+        w.Click("Hue/Sat/Lightness…");
         Assert.Equal(unchecked((int)0xFFDF9F3F), img[20, 20]);
         // Hue turned half round on every size: the orange goes back to blue, the other size's blue to orange.
         Window.Answer<AdjustDialog>(d => { d.Controls.OfType<Slider>().First().Value = 180; d.Controls.OfType<StratumCheck>().Single().Checked = true; });
-        Click(w, "Hue/Sat/Lightness…");
+        w.Click("Hue/Sat/Lightness…");
         var other = w.Doc!.Images.Single(i => i != img);
         Assert.True(Painting.B(img[20, 20]) > Painting.R(img[20, 20]) && Painting.R(other[10, 10]) > Painting.B(other[10, 10]));
         // The red channel's curve lifted in the middle.
         Window.Answer<CurvesDialog>(d => ((Dictionary<string, List<PointF>>)typeof(CurvesDialog).GetField("curves", Hidden)!.GetValue(d)!)["R"].Insert(1, new PointF(128, 220)));
         var red = Painting.R(img[20, 20]);
-        Click(w, "Curves…");
+        w.Click("Curves…");
         Assert.True(Painting.R(img[20, 20]) > red);
         Assert.Equal(["Curves", "Hue/Sat/Lightness on all 2 sizes", "Invert"], w.Doc.History);
     }

@@ -3,6 +3,8 @@ using Lorledor.Ico.Editor;
 using Lorledor.Ico.Formats;
 using Lorledor.Ico.Model;
 
+using static Lorledor.Ico.Tests.Window;
+
 namespace Lorledor.Ico.Tests;
 
 /// <summary>
@@ -14,8 +16,6 @@ public class JobsETests
     const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
     const int Blue = unchecked((int)0xFF2060C0);
 
-    static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, Private)!.GetValue(o)!;
-
     static object? Run(object o, string name, params object[] args) => o.GetType().GetMethod(name, Private, null, args.Select(a => a.GetType()).ToArray(), null)!.Invoke(o, args);
 
     static void Paint(Control c)
@@ -23,13 +23,6 @@ public class JobsETests
         using var bmp = new Bitmap(Math.Max(1, c.Width), Math.Max(1, c.Height));
         using var g = Graphics.FromImage(bmp);
         typeof(Control).GetMethod("OnPaint", Private)!.Invoke(c, [new PaintEventArgs(g, c.ClientRectangle)]);
-    }
-
-    static string Temp(string name)
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "lorledor-tests", Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        return Path.Combine(dir, name);
     }
 
     static IconImage Solid(int size)

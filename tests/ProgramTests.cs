@@ -1,18 +1,13 @@
 using System.Text.RegularExpressions;
 using Lorledor.Ico.Formats;
 
+using static Lorledor.Ico.Tests.Window;
+
 namespace Lorledor.Ico.Tests;
 
 public class ProgramTests
 {
     const string Svg = "<svg viewBox=\"0 0 32 32\"><rect x=\"2\" y=\"2\" width=\"28\" height=\"28\" fill=\"#2060c0\"/></svg>";
-
-    static string Temp(string name)
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "lorledor-tests", Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        return Path.Combine(dir, name);
-    }
 
     [Fact]
     public void BuildMakesAnIconFromAnSvg()
