@@ -211,6 +211,20 @@ public class JobsCTests
     }
 
     [Fact]
+    public void KeysTypedIntoANumberBoxStayOutOfThePicture()
+    {
+        using var w = Open(16, true);
+        // The Colours panel's R box: the keyboard focus is on the text editor inside it.
+        var spin = Field<StratumSpin[]>(w.Get<ColourPanel>("colourPanel"), "_spins")[0];
+        spin.Controls.OfType<TextBoxBase>().Single().Focus();
+        Assert.False(Key(w, Keys.Control | Keys.A));
+        Assert.False(Key(w, Keys.Delete));
+        Assert.False(Key(w, Keys.B));
+        Assert.False(w.Form.Canvas.HasSelection);
+        Assert.Equal(Blue, w.Image![8, 8]);
+    }
+
+    [Fact]
     public void UndoRedoAndTheHistoryList()
     {
         using var w = Open();

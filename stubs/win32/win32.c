@@ -5,11 +5,14 @@
  *   (LoadLibraryEx as a data file) and rewrite its resource section (BeginUpdateResource ...
  *   EndUpdateResource). The resource section is written anew where it stands, so only the
  *   sections the loader discards (relocations, debug data) may follow it; other files are refused.
- * - user32's GetFocus and shell32's SHChangeNotify, which have nothing to do here.
+ * - user32's GetFocus, answered with the window Windows Forms itself gives the keyboard focus
+ *   under Mono, and shell32's SHChangeNotify, which has nothing to do here.
  * Strings come as UTF-16, as CharSet.Unicode passes them; a type or name below 0x10000 is an
  * ordinal. A failure leaves its Win32 error code in errno, which Mono hands on to
  * Marshal.GetLastWin32Error for calls declared with SetLastError.
  */
+#define _GNU_SOURCE
+#include <dlfcn.h>
 #include <errno.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -489,8 +492,22 @@ int EndUpdateResource(void *update, int discard)
 	return ok;
 }
 
-/* No native window holds the focus here. */
-intptr_t GetFocus(void) { return 0; }
+/* Windows Forms keeps the focus itself under Mono: its XplatUI.GetFocus() is asked through the
+ * embedding functions the mono program exports. 0 where they are not to be had. */
+intptr_t GetFocus(void)
+{
+	void *(*image_loaded)(const char *) = dlsym(RTLD_DEFAULT, "mono_image_loaded");
+	void *(*class_from_name)(void *, const char *, const char *) = dlsym(RTLD_DEFAULT, "mono_class_from_name");
+	void *(*method_from_name)(void *, const char *, int) = dlsym(RTLD_DEFAULT, "mono_class_get_method_from_name");
+	void *(*invoke)(void *, void *, void **, void **) = dlsym(RTLD_DEFAULT, "mono_runtime_invoke");
+	void *(*unbox)(void *) = dlsym(RTLD_DEFAULT, "mono_object_unbox");
+	if (!image_loaded || !class_from_name || !method_from_name || !invoke || !unbox) return 0;
+	void *image = image_loaded("System.Windows.Forms"), *exc = NULL;
+	void *xplat = image ? class_from_name(image, "System.Windows.Forms", "XplatUI") : NULL;
+	void *method = xplat ? method_from_name(xplat, "GetFocus", 0) : NULL;
+	void *handle = method ? invoke(method, NULL, NULL, &exc) : NULL;
+	return handle && !exc ? *(intptr_t *)unbox(handle) : 0;
+}
 
 /* There is no Explorer here to tell of a change. */
 void SHChangeNotify(int event, int flags, const void *item1, const void *item2) { }
