@@ -104,6 +104,20 @@ public class JobsATests
     }
 
     [Fact]
+    public void TenFilesOpenedAtOnceEachKeepATabOnTheBand()
+    {
+        var paths = Enumerable.Range(0, 10).Select(i => Temp($"an icon with a long name, number {i}.ico")).ToArray();
+        foreach (var path in paths) IcoFile.Write(Doc(IconKind.Icon, 16), path);
+        using var w = new Window();
+        w.Form.OpenPaths(paths);
+        var tabs = w.Get<StratumTabs>("tabs");
+        tabs.SelectedPage = tabs.TabPages[0];
+        // The band's right end holds the tenth tab.
+        Mouse(tabs, "Down", new Point(tabs.Width - 40, tabs.Height / 2));
+        Assert.Equal(paths[9], w.Doc!.Path);
+    }
+
+    [Fact]
     public void OpenWarnsOfAFileItCannotReadAndAddsNoTab()
     {
         using var w = new Window();

@@ -155,12 +155,20 @@ public class JobsCTests
     public void GradientDialogAndRadialShapeTheGradient()
     {
         using var w = Open(16);
+        var canvas = w.Form.Canvas;
+        canvas.Secondary = Color.Blue;
+        // OK on the dialog's default is the plain sweep from the primary to the secondary colour.
+        Window.Answer<GradientDialog>(_ => { });
+        w.Click("Where");
+        Assert.Equal("Where", w.Get<StratumRibbonButton>("gradientButton").Text);
+        Mouse(canvas, "Down", canvas.ClientOf(0, 8));
+        Mouse(canvas, "Up", canvas.ClientOf(15, 8));
+        Assert.Equal([Red, Blue], new[] { w.Image![0, 8], w.Image[15, 8] });
         Window.Answer<GradientDialog>(d => Field<StratumList>(d, "list").SelectedIndex = 0);
         w.Click("Where");
         Assert.Equal(Tool.Gradient, w.Form.Canvas.Tool);
         Assert.Equal("Gradient: Blue banded", w.Get<StratumRibbonButton>("gradientButton").Text);
         w.Get<StratumRibbonToggle>("radialGrad").Checked = true;
-        var canvas = w.Form.Canvas;
         Mouse(canvas, "Down", canvas.ClientOf(8, 8));
         Mouse(canvas, "Up", canvas.ClientOf(15, 8));
         var img = w.Image!;

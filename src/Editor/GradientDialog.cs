@@ -30,7 +30,7 @@ sealed class GradientDialog : IcoDialog
         saved = Saved.Gradients();
         // With no gradient given, the default sweeps from the first colour at 0 to the second at
         // 1.
-        gradient = current ?? new Gradient("Gradient", [new GradientStop(0, firstColour), new GradientStop(1, secondColour)]);
+        gradient = current ?? new Gradient("Two colours", [new GradientStop(0, firstColour), new GradientStop(1, secondColour)]);
         list = new StratumList { Location = new System.Drawing.Point(14, 14), Size = new System.Drawing.Size(180, 300) };
         foreach (Gradient g in saved) list.Items.Add(g);
         list.ItemImage = o => o is Gradient g ? Swatch(g, 32, 14) : null;
