@@ -244,9 +244,15 @@ public class JobsDTests
         // An 8-bit image's palette: left picks a colour, right replaces it with the primary.
         w.Click("8");
         var grid = Inner<Control>(w.Get<PalettePanel>("palettePanel"), "Grid");
+        // A click in the margin above the first swatch picks nothing.
+        Mouse(grid, "Down", new(8, 1));
+        Assert.Equal(Color.Black.ToArgb(), canvas.Primary.ToArgb());
         Mouse(grid, "Down", new(8, 6));
         var picked = canvas.Primary.ToArgb();
         Assert.Equal(picked, colours.Primary.ToArgb());
+        // The tip names the swatch's palette entry, the first after black, which pixels use.
+        Mouse(grid, "Move", new(8, 6));
+        Assert.Equal($"#{picked & 0xFFFFFF:X6}   entry 1\neditable", Field<string>(grid, "note"));
         canvas.Primary = Color.Yellow;
         Mouse(grid, "Down", new(8, 6), MouseButtons.Right);
         Assert.DoesNotContain(picked, w.Image.Pixels);
@@ -260,9 +266,17 @@ public class JobsDTests
         var img = w.Image!;
         w.Click("Invert");
         Assert.Equal(unchecked((int)0xFFDF9F3F), img[20, 20]);
-        // Cancelled, the picture is as it was and nothing is recorded.
-        Window.Answer<AdjustDialog>(d => d.Controls.OfType<Slider>().First().Value = 100, DialogResult.Cancel);
+        // Cancelled, the picture is as it was and nothing is recorded; Reset puts the spin back
+        // with the slider.
+        decimal spun = -1;
+        Window.Answer<AdjustDialog>(d =>
+        {
+            d.Controls.OfType<Slider>().First().Value = 100;
+            d.Controls.OfType<StratumButton>().Single(b => b.Text == "Reset").PerformClick();
+            spun = d.Controls.OfType<StratumSpin>().First().Value;
+        }, DialogResult.Cancel);
         w.Click("Hue/Sat/Lightness…");
+        Assert.Equal(0, spun);
         Assert.Equal(unchecked((int)0xFFDF9F3F), img[20, 20]);
         // Hue turned half round on every size: the orange goes back to blue, the other size's blue to orange.
         Window.Answer<AdjustDialog>(d => { d.Controls.OfType<Slider>().First().Value = 180; d.Controls.OfType<StratumCheck>().Single().Checked = true; });
@@ -278,10 +292,32 @@ public class JobsDTests
     }
 
     [Fact]
-    public void EmbossLeavesFlatColourMidGrey()
+    public void ACurvePointWithNoRoomBetweenItsNeighboursKeepsItsPlace()
+    {
+        using var dialog = new CurvesDialog(1, _ => { });
+        var points = ((Dictionary<string, List<PointF>>)typeof(CurvesDialog).GetField("curves", Hidden)!.GetValue(dialog)!)["Master"];
+        points.InsertRange(1, [new(100, 100), new(100.2f, 150), new(100.5f, 200)]);
+        var graph = dialog.Controls.OfType<Control>().Single(c => c.GetType().Name == "Graph");
+        // The middle point, dragged right, then left.
+        Mouse(graph, "Down", new(129, 123));
+        Mouse(graph, "Move", new(200, 123));
+        Mouse(graph, "Move", new(20, 123));
+        Mouse(graph, "Up", new(20, 123));
+        Assert.Equal(points.OrderBy(p => p.X).Select(p => p.X), points.Select(p => p.X));
+    }
+
+    [Fact]
+    public void EmbossLeavesFlatColourMidGreyAndOuterGlowSpillsPastTheShape()
     {
         var flat = Enumerable.Repeat(Blue, 64).ToArray();
         var embossed = Effects.Apply(Effects.Find("Emboss"), flat, 8, 8, [], 0, null);
         Assert.All(embossed, p => Assert.Equal(unchecked((int)0xFF808080), p));
+        // A blue square in the middle of clear pixels: the glow lights the clear ring round it in
+        // the ink and leaves the square as it was.
+        var square = new int[64];
+        for (int y = 2; y < 6; y++) for (int x = 2; x < 6; x++) square[y * 8 + x] = Blue;
+        var glowed = Effects.Apply(Effects.Find("Outer glow"), square, 8, 8, [0, 0, 1, 100], Red, null);
+        Assert.True(glowed[1 * 8 + 3] >>> 24 > 0 && (glowed[1 * 8 + 3] & 0xFFFFFF) == (Red & 0xFFFFFF));
+        Assert.Equal(Blue, glowed[3 * 8 + 3]);
     }
 }

@@ -95,7 +95,7 @@ sealed class AdjustDialog : IcoDialog
                 Controls.Add(spin);
                 // The slider is the value that is reported; the spin only mirrors it.
                 readers.Add(() => slider.Value);
-                resets.Add(() => slider.Value = p.Default);
+                resets.Add(() => { slider.Value = p.Default; spin.Value = (decimal)p.Default; });
             }
 
             y += 52;
@@ -116,7 +116,7 @@ sealed class AdjustDialog : IcoDialog
         reset.Click += (_, _) =>
         {
             // The flag stays set across every reset so the previews they raise are suppressed, and
-            // a single preview follows.
+            // a single preview follows; each reset sets its spin as well as its slider.
             syncing = true;
             foreach (var r in resets) r();
             syncing = false;
@@ -328,10 +328,11 @@ sealed class CurvesDialog : IcoDialog
             float min = drag       == 0 ? 0   : Pts[drag - 1].X + 1;
             float max = drag       == Pts.Count - 1 ? 255 : Pts[drag + 1].X - 1;
 
-            // Endpoints keep their X and only move vertically.
+            // Endpoints keep their X and only move vertically, as does a point whose neighbours
+            // are under 2 apart and leave it no room.
             if (drag == 0) p.X = 0;
             else if (drag == Pts.Count - 1) p.X = 255;
-            else p.X = Math.Clamp(p.X, min, max);
+            else p.X = min <= max ? Math.Clamp(p.X, min, max) : Pts[drag].X;
 
             Pts[drag] = p;
             dlg.Redraw();

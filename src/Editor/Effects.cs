@@ -89,7 +89,7 @@ internal static class Effects
 
         new("Outer glow", "Tone", "Spread halo spilling past the opaque edge.",
             [new Param("Dist X", -16, 16, 1, 0, "px"), new Param("Dist Y", -16, 16, 1, 0, "px"), new Param("Blur", 0, 16, 1, 1, "px"), new Param("Opacity", 0, 100, 50, 0, "%")], (p, w, h, v, ink) =>
-            InnerShadow(p, w, h, (int) v[0], (int) v[1], v[2], v[3] / 100)),
+            Over(p, Shadow(p, w, h, (int) v[0], (int) v[1], v[2], v[3] / 100, ink))),
 
         new("Drop shadow sharp", "Tone", "Translucent ink halo that doesn't bleed into the source.",
             [new Param("Depth", .5, 16, 2, 1, "px"), new Param("Opacity", 0, 100, 70, 0, "%")], (p, w, h, v, ink) =>
@@ -113,7 +113,7 @@ internal static class Effects
             [new Param("Radius", .3, 16, 1, 1, "px")], (p, w, h, v, ink) =>
             Blur(p, w, h, v[0])),
 
-        new("Radial blur", "Detect/Effect", "Dolly the colour channel toward the centre.",
+        new("Sharpen", "Detect/Effect", "Push each colour away from its blurred surroundings (an unsharp mask).",
             [new Param("Strength", 0, 300, 80, 0, "%"),
              new Param("Radius", .3, 4, .8, 1, "px")], (p, w, h, v, ink) =>
         {

@@ -60,7 +60,7 @@ sealed class GradientDialog : IcoDialog
         {
             string? name = StratumInputBox.Show(this, Translate.Text("Save gradient"), Translate.Text("Name:"), gradient.Name);
             if (string.IsNullOrWhiteSpace(name)) return;
-            saved.RemoveAll(x => x.Name == name);
+            saved.RemoveAll(x => x.Name == name.Trim());
             // The list is copied again so later edits do not change the instance just saved.
             gradient = gradient with { Name = name.Trim(), Stops = [.. gradient.Stops] };
             saved.Add(gradient);
@@ -85,7 +85,7 @@ sealed class GradientDialog : IcoDialog
     public static System.Drawing.Bitmap Swatch(Gradient g, int w, int h)
     {
         var image = new System.Drawing.Bitmap(w, h);
-        ColourPanel.Checker(Graphics.FromImage(image), new Rectangle(0, 0, w, h), 4);
+        using (var graphics = Graphics.FromImage(image)) ColourPanel.Checker(graphics, new Rectangle(0, 0, w, h), 4);
         for (int x = 0; x < w; x++)
         {
             int colour = g.ColourAt((x + 0.5) / w);

@@ -377,8 +377,11 @@ internal sealed class LibraryDialog : StratumForm
         protected override void Dispose(bool disposing)
         {
             if (disposing)
+            {
                 foreach (var b in cache.Values)
                     b.Dispose();
+                tip.Dispose();
+            }
             base.Dispose(disposing);
         }
     }

@@ -139,6 +139,8 @@ internal sealed class MainForm : StratumRibbonForm
     /// each use, since the user can close it at any time.
     /// </summary>
     private WindowsPreview? preview;
+    /// <summary>The images list's last menu, let go when the next one is built.</summary>
+    private ContextMenuStrip? imageMenu;
 
     /// <summary>
     /// Builds the window in an order the docking depends on: the workspace and status bar first,
@@ -1286,8 +1288,10 @@ internal sealed class MainForm : StratumRibbonForm
     /// <summary>The images list's menu for one size.</summary>
     ContextMenuStrip ImageMenu(IconImage img)
     {
-        // A new menu is built on each right-click, so its items reflect the size's current state.
-        var menu = new ContextMenuStrip { Renderer = IcoMenu.Renderer };
+        // A new menu is built on each right-click, so its items reflect the size's current state;
+        // the one before it is let go.
+        imageMenu?.Dispose();
+        var menu = imageMenu = new ContextMenuStrip { Renderer = IcoMenu.Renderer };
         menu.Items.Add("Remake " + img.SizeText + " from " + (current?.Doc.SourceSvg != null ? "the SVG" : "the largest size"),
             Glyphs.Get("remake", 16), (_, _) => Remake(img));
         // Toggles between bitmap and PNG storage as one step. The item is enabled for 32-bit
@@ -1951,9 +1955,10 @@ internal sealed class MainForm : StratumRibbonForm
         if (shot is null) return;
         // A shot over 1024 on either side is scaled to at most 1024 each way before conversion;
         // for example, 1920×1080 becomes 1024×1024.
-        var made = IconImage.FromBitmap(shot.Width > 1024 || shot.Height > 1024
+        using var scaled = shot.Width > 1024 || shot.Height > 1024
             ? new Bitmap(shot, Math.Min(1024, shot.Width), Math.Min(1024, shot.Height))
-            : shot, 32);
+            : null;
+        var made = IconImage.FromBitmap(scaled ?? shot, 32);
         var img = current?.Image;
         if (img is null)
         {

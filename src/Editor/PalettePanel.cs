@@ -131,16 +131,16 @@ internal sealed class PalettePanel : Panel
         private int Hit(Point p)
         {
             int i = ((p.Y - 4) / Cell) * Cols + ((p.X - 6) / Cell);
-            // Integer division truncates toward zero, so without the X < 6 test a click in the
-            // left margin would map to column 0. Columns at or past Cols are rejected so they
-            // can't wrap into the next row.
-            return rows is null || p.X < 6 || (p.X - 6) / Cell >= Cols || i < 0 || i >= rows.Count ? -1 : i;
+            // Integer division truncates toward zero, so without the X < 6 and Y < 4 tests a click
+            // in the left or top margin would map to column or row 0. Columns at or past Cols are
+            // rejected so they can't wrap into the next row.
+            return rows is null || p.X < 6 || p.Y < 4 || (p.X - 6) / Cell >= Cols || i < 0 || i >= rows.Count ? -1 : i;
         }
 
         protected override void OnMouseMove(MouseEventArgs e)
         {
             int i = Hit(e.Location);
-            string t = i < 0 ? "" : $"#{rows![i].rgb:X6}   entry {rows[i].count}\n{(rows[i].count == 1 ? "unused" : "editable")}";
+            string t = i < 0 ? "" : $"#{rows![i].rgb:X6}   entry {i + 1}\n{(rows[i].count == 0 ? "unused" : "editable")}";
             // The tooltip is set only when its text changes, not on every mouse move.
             if (note != t) { note = t; tip.SetToolTip(this, t); }
         }

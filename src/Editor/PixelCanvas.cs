@@ -412,10 +412,10 @@ sealed class PixelCanvas : Control
         var stroke = new byte[before.Length];
         var last = start;
         // The retouching tools mix toward the whole layer retouched: an unsharp mask (the
-        // Radial blur effect's own), or the midtones lifted or lowered by a gamma.
+        // Sharpen effect's own), or the midtones lifted or lowered by a gamma.
         var target = tool switch
         {
-            Tool.Sharpen => Effects.Find("Radial blur").Run(before, w, h, [80, 0.8], 0),
+            Tool.Sharpen => Effects.Find("Sharpen").Run(before, w, h, [80, 0.8], 0),
             Tool.Brighten => Effects.Find("Levels").Run(before, w, h, [0, 255, 1.3], 0),
             Tool.Darken => Effects.Find("Levels").Run(before, w, h, [0, 255, 1 / 1.3], 0),
             _ => null,

@@ -66,7 +66,7 @@ internal sealed class ScreenPicker : Form
 			// edge.
 			TextRenderer.DrawText(g, label, Font, new Point(selection.X, Math.Max(0, selection.Y - 18)), Color.White, Color.FromArgb(48, 48, 48));
 		}
-		else TextRenderer.DrawText(g, "Drag to select an area  ·  ESC to cancel", new Font(Font.FontFamily, 12f), new Point(24, 24), Color.White, Color.FromArgb(48, 48, 48));
+		else { using var big = new Font(Font.FontFamily, 12f); TextRenderer.DrawText(g, "Drag to select an area  ·  ESC to cancel", big, new Point(24, 24), Color.White, Color.FromArgb(48, 48, 48)); }
 	}
 
 	protected override void OnMouseDown(MouseEventArgs e)

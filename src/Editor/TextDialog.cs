@@ -92,7 +92,7 @@ sealed class TextDialog : IcoDialog
     {
         string? name = StratumInputBox.Show(this, Translate.Text("Save style"), Translate.Text("Name:"), "Text");
         if (string.IsNullOrWhiteSpace(name)) return;
-        styles.RemoveAll(s => s.Name == name);
+        styles.RemoveAll(s => s.Name == name.Trim());
         TextStyle style = Current with { Name = name.Trim() };
         styles.Add(style);
         Saved.Save(styles);

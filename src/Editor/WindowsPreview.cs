@@ -61,7 +61,9 @@ sealed class WindowsPreview : StratumForm
         // Same order rule: the header docks to the top before the scroll view fills what is left.
         Controls.Add(view);
         Controls.Add(head);
-        StratumTheme.Changed += (_, _) => surface.Invalidate();
+        EventHandler repaint = (_, _) => surface.Invalidate();
+        StratumTheme.Changed += repaint;
+        Disposed += (_, _) => StratumTheme.Changed -= repaint;
     }
 
     /// <summary>
