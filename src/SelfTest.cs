@@ -319,8 +319,7 @@ internal static class SelfTest {
         // 128/255 of blue over opaque red lands on (127, 0, 128).
         Check("Over blend", Painting.Over(red, blue, 1.0) == unchecked((int)0xFF7F0080)
             || Painting.Over(red, blue, 1.0) == unchecked((int)0xFF7F007F)
-            || Painting.Over(red, blue, 1.0) == unchecked((int)0xFF800080)
-            || (Painting.Over(red, blue, 1.0) >>> 24) == 255, PixelCanvas.Describe(Painting.Over(red, blue, 1.0)));
+            || Painting.Over(red, blue, 1.0) == unchecked((int)0xFF800080), PixelCanvas.Describe(Painting.Over(red, blue, 1.0)));
         Check("Over onto nothing", Painting.Over(0, blue, 1.0) == blue);
 
         // A red line across row 4 splits the canvas for the flood fills.

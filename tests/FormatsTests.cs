@@ -63,13 +63,17 @@ public class FormatsTests
         var doc = new IconDocument();
         doc.Images.Add(Solid(16, 0xFF336699));
         byte[] ico = IcoFile.Write(doc);
+        var cursor = new IconDocument(IconKind.Cursor);
+        cursor.Images.Add(Solid(8, 0xFF000000));
         string icl = Path.GetTempFileName(), plain = Path.GetTempFileName();
         try
         {
-            File.WriteAllBytes(icl, IclFile.Write([("ONE", ico)]));
+            // A cursor between two icons: each group keeps its own name.
+            File.WriteAllBytes(icl, IclFile.Write([("ONE", ico), ("TWO", IcoFile.Write(cursor)), ("THREE", ico)]));
             File.WriteAllBytes(plain, ico);
-            var group = Assert.Single(ResourceIcons.Read(icl));
-            Assert.Equal("ONE", group.Name);
+            var groups = ResourceIcons.Read(icl);
+            Assert.Equal([("ONE", false), ("THREE", false), ("TWO", true)], groups.Select(g => (g.Name, g.Cursor)).OrderBy(g => g.Name));
+            var group = groups.First(g => g.Name == "ONE");
             Assert.True(IcoFile.Read(group.Ico).Images[0].SameAs(doc.Images[0]));
             Assert.True(ResourceIcons.IsProgram(icl));
             Assert.False(ResourceIcons.IsProgram(plain));

@@ -66,7 +66,8 @@ internal static class Batch
             // first file's folder and placed in it. For example, C:\Art\Set\a.ico gives
             // C:\Art\Set\Set.icl.
             string lib = StepOutput(files[0], (o.OutFolder != null ? "Icons" : new DirectoryInfo(Path.GetDirectoryName(files[0])!).Name) + ".icl");
-            Do(lib, () => File.WriteAllBytes(lib, IclFile.Write(icons, "Icons")), $"✓ Library of {icons.Count} icons");
+            try { Do(lib, () => File.WriteAllBytes(lib, IclFile.Write(icons, "Icons")), $"✓ Library of {icons.Count} icons"); }
+            catch (Exception ex) { report.Add("✗ " + Path.GetFileName(lib) + " — " + ex.Message); }
             // The whole library counts as one step.
             progress?.Invoke(1, 1);
             return report;
@@ -108,8 +109,8 @@ internal static class Batch
                     string dest = StepOutput(first, stem + ".ico");
                     Do(dest, () => IcoFile.Write(doc, dest), $"✓ Icon with {doc.Images.Count} sizes");
                 } catch (Exception ex) { report.Add($"✗ {stem} — {ex.Message}"); }
-                // Progress counts groups, not input files.
-                progress?.Invoke(++gi, groups.Count);
+                // Progress counts groups, not input files, a group that writes nothing included.
+                finally { progress?.Invoke(++gi, groups.Count); }
             }
             return report;
         }

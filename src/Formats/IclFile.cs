@@ -190,13 +190,13 @@ internal static class IclFile
             for (int k = 2; !used.Add(unique); k++) unique = gn + Module.ʘ(495) + k;
             groups.Add((unique, cursor ? 12 : 14, ms.ToArray()));
         }
-        // Groups come first, in input order, and are the only named resources. Their order has to
-        // match the names written after the table.
+        // Groups come first, by type in the order the types first appear, and are the only named
+        // resources. The names written after the table follow the same order.
         var typeOrder = groups.Select(x => x.Type).Distinct().Select(t => (Type: t, Items: groups.Where(x => x.Type == t).ToList().Select(x => (Id: 0, x.Name, x.Data)).ToList())).Concat(items.Select(x => x.Type).Distinct().Select(t => (Type: t, Items: items.Where(x => x.Type == t).Select(x => (x.Id, (string?)null, x.Data)).ToList()))).ToList();
         // The table is the shift word, 8 bytes per type, 12 per resource, and a 2-byte zero type
         // that ends it.
         int rsrcTable = 2 + typeOrder.Sum(t => 8 + 12 * t.Items.Count) + 2;
-        var names = groups.Select(g => g.Name).ToList();
+        var names = typeOrder.SelectMany(t => t.Items).Select(x => x.Item2).OfType<string>().ToList();
         int resNameTbl = names.Sum(n => 1 + n.Length) + 1;
         byte[] descr = Str(module).Concat(new byte[3]).ToArray(), copyr = Str(Module.ʘ(496)).Concat(new byte[3]).ToArray();
         // ne is both the NE header's file offset and its size.

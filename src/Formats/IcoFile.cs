@@ -143,7 +143,9 @@ internal static class IcoFile
             throw new InvalidDataException($"Unsupported bit depth {bpp}.");
         }
 
-        int pos = headerSize;
+        // A 40-byte header with bit fields (3) is followed by its three colour masks, which are
+        // passed over.
+        int pos = headerSize + (compression == 3 && headerSize == 40 ? 12 : 0);
         // The palette uses colorsUsed when it is positive, otherwise 2^bpp. Example: 4 bpp with 0
         // gives 16 entries. Depths 24 and 32 have no palette.
         int paletteCount = bpp <= 8 ? (colorsUsed > 0 ? colorsUsed : 1 << bpp) : 0;
