@@ -284,7 +284,7 @@ public class JobsDTests
         var other = w.Doc!.Images.Single(i => i != img);
         Assert.True(Painting.B(img[20, 20]) > Painting.R(img[20, 20]) && Painting.R(other[10, 10]) > Painting.B(other[10, 10]));
         // The red channel's curve lifted in the middle.
-        Window.Answer<CurvesDialog>(d => ((Dictionary<string, List<PointF>>)typeof(CurvesDialog).GetField("curves", Hidden)!.GetValue(d)!)["R"].Insert(1, new PointF(128, 220)));
+        Window.Answer<CurvesDialog>(d => Field<Dictionary<string, List<PointF>>>(d, "curves")["R"].Insert(1, new PointF(128, 220)));
         var red = Painting.R(img[20, 20]);
         w.Click("Curves…");
         Assert.True(Painting.R(img[20, 20]) > red);
@@ -295,7 +295,7 @@ public class JobsDTests
     public void ACurvePointWithNoRoomBetweenItsNeighboursKeepsItsPlace()
     {
         using var dialog = new CurvesDialog(1, _ => { });
-        var points = ((Dictionary<string, List<PointF>>)typeof(CurvesDialog).GetField("curves", Hidden)!.GetValue(dialog)!)["Master"];
+        var points = Field<Dictionary<string, List<PointF>>>(dialog, "curves")["Master"];
         points.InsertRange(1, [new(100, 100), new(100.2f, 150), new(100.5f, 200)]);
         var graph = dialog.Controls.OfType<Control>().Single(c => c.GetType().Name == "Graph");
         // The middle point, dragged right, then left.

@@ -58,9 +58,9 @@ sealed class GradientDialog : IcoDialog
         var save = new StratumButton { Text = Translate.Text("Save..."), Location = new System.Drawing.Point(208, 190), Size = new System.Drawing.Size(110, 26) };
         save.Click += delegate
         {
-            string? name = StratumInputBox.Show(this, Translate.Text("Save gradient"), Translate.Text("Name:"), gradient.Name);
+            string? name = StratumInputBox.Show(this, Translate.Text("Save gradient"), Translate.Text("Name:"), gradient.Name)?.Trim();
             if (string.IsNullOrWhiteSpace(name)) return;
-            saved.RemoveAll(x => x.Name == name.Trim());
+            saved.RemoveAll(x => x.Name == name);
             // The list is copied again so later edits do not change the instance just saved.
             gradient = gradient with { Name = name.Trim(), Stops = [.. gradient.Stops] };
             saved.Add(gradient);

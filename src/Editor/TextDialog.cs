@@ -90,9 +90,9 @@ sealed class TextDialog : IcoDialog
 
     void Save()
     {
-        string? name = StratumInputBox.Show(this, Translate.Text("Save style"), Translate.Text("Name:"), "Text");
+        string? name = StratumInputBox.Show(this, Translate.Text("Save style"), Translate.Text("Name:"), "Text")?.Trim();
         if (string.IsNullOrWhiteSpace(name)) return;
-        styles.RemoveAll(s => s.Name == name.Trim());
+        styles.RemoveAll(s => s.Name == name);
         TextStyle style = Current with { Name = name.Trim() };
         styles.Add(style);
         Saved.Save(styles);
