@@ -143,14 +143,14 @@ internal static class IconCheck
         }
 
         // sibling consistency: a small size that is just a downscale of the largest
-        if (doc.Largest is { } big32 && doc.SourceSvg == null)
-            foreach (var small in images.Where(i => !ReferenceEquals(i, big32) && i.Width <= 24 && i.Width == i.Height && big32.Width == big32.Height))
+        if (doc.Largest is { } largest && doc.SourceSvg == null)
+            foreach (var small in images.Where(i => !ReferenceEquals(i, largest) && i.Width <= 24 && i.Width == i.Height && largest.Width == largest.Height))
             {
                 // Skipped when the document has source artwork.
-                var derived = Resample.Area(big32, small.Width, small.Height);
+                var derived = Resample.Area(largest, small.Width, small.Height);
                 if (Close(derived, small))
                     found.Add(new Finding(FindingLevel.Note, $"The {small.SizeText} is nearly identical" +
-                        $" to a downscale of {big32.SizeText}; that size is just extra download given" +
+                        $" to a downscale of {largest.SizeText}; that size is just extra download given" +
                         $" {small.Width}px.", null, null, small));
             }
 
