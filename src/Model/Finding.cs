@@ -83,7 +83,7 @@ internal static class IconCheck
         }
 
         // two frames of the same shape — one of them is dead weight
-        foreach (var dup in images.GroupBy(i => (i.Width, i.Height, i.Png ? 32 : i.Bits))
+        foreach (var dup in images.GroupBy(i => (i.Width, i.Height, Bits: i.Png ? 32 : i.Bits))
                      .Where(g => g.Count() > 1))
         {
             // The first image of each group is kept and the rest are removed; a group has at least
@@ -91,7 +91,7 @@ internal static class IconCheck
             // Bits value.
             var extra = dup.Skip(1).ToList();
             found.Add(new Finding(FindingLevel.Problem, $"There are {dup.Count()} frames at" +
-                $" {dup.Key.Item1}×{dup.Key.Item2}, {IconImage.DepthText(dup.Key.Item3)}; only" +
+                $" {dup.Key.Width}×{dup.Key.Height}, {IconImage.DepthText(dup.Key.Bits)}; only" +
                 " one is used.", "Remove the extras", d => { foreach (var e in extra) d.Images.Remove(e); }, extra[0]));
         }
 
