@@ -68,7 +68,7 @@ internal static class IconCheck
                     $" pixels ({big.Width * big.Height * 4 / 1024} KiB); PNG-compressed it is about a tenth of the size.",
                     "Store as PNG.", d => big.Png = true, big));
 
-            foreach (var odd in images.Where(i => !(i.Width == i.Height)))
+            foreach (var odd in images.Where(i => i.Width != i.Height))
                 found.Add(new Finding(FindingLevel.Note, "The " + odd.SizeText + " frame is not" +
                     " square; Windows expects square icon sizes.", null, null, odd));
         }
