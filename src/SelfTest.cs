@@ -445,10 +445,10 @@ internal static class SelfTest {
         var r = new Random(3);
         bool exact = true;
         for (int i = 0; i < 500; i++) {
-            // Random.Next() is never negative, so src alpha is 0..127 unless the OR makes it
-            // opaque, and dst alpha stays 0..127. A distance of 1 is allowed for rounding.
-            int src = r.Next() | (r.Next(2) == 0 ? 0 : unchecked((int)0xFF000000)), dst = r.Next();
-            if (Painting.Distance(IconImage.Mix(src, dst, BlendMode.Normal, 1.0), Painting.Over(src, dst, 1.0)) > 1) {
+            // Random.Next() is never negative, so dst alpha is 0..127 unless the OR makes it
+            // opaque, and src alpha stays 0..127. A distance of 1 is allowed for rounding.
+            int dst = r.Next() | (r.Next(2) == 0 ? 0 : unchecked((int)0xFF000000)), src = r.Next();
+            if (Painting.Distance(IconImage.Mix(dst, src, BlendMode.Normal, 1.0), Painting.Over(dst, src, 1.0)) > 1) {
                 exact = false;
                 break;
             }
