@@ -1046,18 +1046,18 @@ internal static class SelfTest {
         // 10 names are printed.
         var bad = items.Where(item => {
             try {
-                using (StratumSvg.Render(StratumImages.Source(item.Item1), 32, false)) return false;
+                using (StratumSvg.Render(StratumImages.Source(item.Name), 32, false)) return false;
             } catch {
                 return true;
             }
-        }).Select(item => item.Item1).ToList();
+        }).Select(item => item.Name).ToList();
         // The count above 1000 keeps the check from passing on an empty or partial catalogue.
         Check($"Every library icon renders ({items.Count} icons, {bad.Count} failed)", items.Count > 1000 && bad.Count == 0,
             string.Join(", ", bad.Take(10)));
 
-        var pick = items.First(item => item.Item2 == "Actions");
-        var doc = IconSets.Make(null, StratumImages.Source(pick.Item1), IconSets.Windows, IconKind.Icon);
-        Check("Generate from " + pick.Item1 + " gives an editable SVG set", doc.Images.Count == 8
+        var pick = items.First(item => item.Category == "Actions");
+        var doc = IconSets.Make(null, StratumImages.Source(pick.Name), IconSets.Windows, IconKind.Icon);
+        Check("Generate from " + pick.Name + " gives an editable SVG set", doc.Images.Count == 8
             && doc.Images.All(image => image.FromSource && !image.IsEmpty) && doc.SourceSvg != null);
 
         // Image Library window: open it and confirm it lists the whole catalogue.
