@@ -202,13 +202,13 @@ internal sealed class IconImage
             FromSource = FromSource,
         };
         image.Layers.Clear();
-        foreach (var (op, pixels) in mapped)
-            image.Layers.Add(new Layer(op.Name, pixels.Layers[0].Pixels)
+        foreach (var (original, pixels) in mapped)
+            image.Layers.Add(new Layer(original.Name, pixels.Layers[0].Pixels)
             {
-                Opacity = op.Opacity,
-                Blend = op.Blend,
-                Visible = op.Visible,
-                FromSource = op.FromSource,
+                Opacity = original.Opacity,
+                Blend = original.Blend,
+                Visible = original.Visible,
+                FromSource = original.FromSource,
             });
         image.ActiveIndex = ActiveIndex;
         return image;
