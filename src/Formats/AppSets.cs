@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using Lorledor.Ico.Editor;
 using Lorledor.Ico.Model;
-using SColor = System.Drawing.Color;
 
 namespace Lorledor.Ico.Formats;
 
@@ -14,7 +13,7 @@ internal static class AppSets
     /// </summary>
     public sealed record Result(List<string> Written, List<string> LeftAlone, List<string> Enlarged);
 
-    public static Result Export(IconDocument doc, string folder, Platform which, SColor background)
+    public static Result Export(IconDocument doc, string folder, Platform which, Color background)
     {
         Result r = new(new(), new(), new());
         void Put(string rel, int size, bool flatten = false, bool round = false)
@@ -138,7 +137,7 @@ internal static class AppSets
     }
 
     // Opaque flattening over the background colour.
-    private static IconImage Flatten(IconImage img, SColor background)
+    private static IconImage Flatten(IconImage img, Color background)
     {
         // Alpha is forced to 255, so even a transparent background colour gives a fully opaque
         // result.
@@ -153,7 +152,7 @@ internal static class AppSets
     {
         byte[] cover = Painting.Coverage(img.Width, img.Height, true, g =>
         {
-            using var brush = new System.Drawing.SolidBrush(SColor.White);
+            using var brush = new System.Drawing.SolidBrush(Color.White);
             g.FillEllipse(brush, 0, 0, img.Width, img.Height);
         });
         IconImage o = new(img.Width, img.Height, 32);
