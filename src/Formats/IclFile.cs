@@ -78,10 +78,10 @@ internal static class IclFile
         var all = LoadResources(raw);
         var output = new List<ResourceIcons.Group>();
         int index = 0;
-        foreach (var group in all.Where(r => r.Type is 12 or 14))
+        foreach (var group in all.Where(r => r.Type is RtGroupCursor or RtGroupIcon))
         {
-            bool cursor = group.Type == 12;
-            int itemType = cursor ? 1 : 3;
+            bool cursor = group.Type == RtGroupCursor;
+            int itemType = cursor ? RtCursor : RtIcon;
             // ToDictionary throws if two frame resources of the same type share an id.
             var items = all.Where(r => r.Type == itemType).ToDictionary(r => r.Id, r => r.Data);
             byte[]? buf = BuildIco(group.Data, items, cursor);
@@ -179,7 +179,7 @@ internal static class IclFile
                 // nextId is shared across all inputs, so every frame resource gets a unique id
                 // that its group entry points to.
                 w.Write((ushort)nextId);
-                items.Add((nextId++, cursor ? 1 : 3, body));
+                items.Add((nextId++, cursor ? RtCursor : RtIcon, body));
             }
             w.Flush();
             // Names are capped at 60 characters, so the length prefix fits in one byte.
@@ -188,7 +188,7 @@ internal static class IclFile
             string unique = gn;
             // A repeated name gets a separator and a counter appended, starting at 2.
             for (int k = 2; !used.Add(unique); k++) unique = gn + Module.ʘ(495) + k;
-            groups.Add((unique, cursor ? 12 : 14, ms.ToArray()));
+            groups.Add((unique, cursor ? RtGroupCursor : RtGroupIcon, ms.ToArray()));
         }
         // Groups come first, by type in the order the types first appear, and are the only named
         // resources. The names written after the table follow the same order.
