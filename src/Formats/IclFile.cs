@@ -95,9 +95,9 @@ internal static class IclFile
     internal static byte[]? BuildIco(byte[] gd, Dictionary<int, byte[]> items, bool cursor)
     {
         if (gd.Length < 6) return null;
-        int planes = BinaryPrimitives.ReadUInt16LittleEndian(gd.AsSpan(4));
+        int count = BinaryPrimitives.ReadUInt16LittleEndian(gd.AsSpan(4));
         var entries = new List<(byte[] E, byte[] Img)>();
-        for (int i = 0; i < planes && 6 + i * 14 + 14 <= gd.Length; i++)
+        for (int i = 0; i < count && 6 + i * 14 + 14 <= gd.Length; i++)
         {
             var g = gd.AsSpan(6 + i * 14, 14);
             int id = BinaryPrimitives.ReadUInt16LittleEndian(g[12..]);
