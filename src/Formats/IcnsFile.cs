@@ -16,7 +16,7 @@ namespace Lorledor.Ico.Formats;
 internal static class IcnsFile
 {
     /// <summary>OSTypes of PNG blocks, with their pixel size.</summary>
-    private static readonly (string Tag, int Size)[] WriteTags =
+    private static readonly (string Tag, int Size)[] PngTags =
     [
         ("icp4", 16),     // 16×16 PNG
         ("icp5", 32),     // 32×32 PNG
@@ -32,7 +32,7 @@ internal static class IcnsFile
     ];
 
     /// <summary>Classic RGB blocks: OSType mapped to pixel size and the OSType of their 8-bit mask block.</summary>
-    private static readonly Dictionary<string, (int Size, string MaskTag)> ReadTags = new()
+    private static readonly Dictionary<string, (int Size, string MaskTag)> ClassicTags = new()
     {
         ["is32"] = (16, "s8mk"),
         ["il32"] = (32, "l8mk"),
@@ -86,12 +86,12 @@ internal static class IcnsFile
         var byWidth = new Dictionary<int, IconImage>();
 
         // Modern PNG
-        foreach ((string tag, int size) in WriteTags)
+        foreach ((string tag, int size) in PngTags)
         {
             if (blocks.TryGetValue(tag, out byte[]? png))
             {
                 // Several tags share a size, such as icp5 and ic11 at 32. The first one decoded in
-                // WriteTags order wins.
+                // PngTags order wins.
                 if (byWidth.ContainsKey(size))
                 {
                     continue;
@@ -112,7 +112,7 @@ internal static class IcnsFile
         }
 
         // Classic RGB blocks (raw or run-length packed), with alpha from their mask block.
-        foreach ((string tag, (int size, string maskTag)) in ReadTags)
+        foreach ((string tag, (int size, string maskTag)) in ClassicTags)
         {
             // Classic blocks only fill sizes that no PNG block supplied.
             if (byWidth.ContainsKey(size))
@@ -233,7 +233,7 @@ internal static class IcnsFile
     public static byte[] Write(IconDocument doc)
     {
         var blocks = new List<(string Tag, byte[] Data)>();
-        foreach ((string tag, int size) in WriteTags)
+        foreach ((string tag, int size) in PngTags)
         {
             // Only exact square matches are used, and the first match wins. Tags sharing a size
             // each get their own block, so a 32px image is written under both icp5 and ic11.
@@ -248,7 +248,7 @@ internal static class IcnsFile
             blocks.Add((tag, buffer.ToArray()));
         }
 
-        // Throws when no image matches any size in WriteTags.
+        // Throws when no image matches any size in PngTags.
         if (blocks.Count == 0)
         {
             throw new InvalidOperationException("No square 16,32,48,128,256,512,1024px image found.");
