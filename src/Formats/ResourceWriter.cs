@@ -55,11 +55,11 @@ internal static class ResourceWriter
 			ushort magic = BitConverter.ToUInt16(head, optional);
 			// PE32+ widens several fields, so the data directories start 112 bytes into its
 			// optional header instead of 96.
-			int oxheader = magic == 0x20B ? 112 : 96; // PE32+ versus PE32
+			int directories = magic == 0x20B ? 112 : 96; // PE32+ versus PE32
 			// Each directory entry is 8 bytes, address then size. A nonzero size in entry 4 means
 			// a certificate table exists. Example: a PE32 file with lfanew 128 has it at 128 + 24
 			// + 96 + 32 = 280.
-			int security = optional + oxheader + 4 * 8; // directory 4 = certificate
+			int security = optional + directories + 4 * 8; // directory 4 = certificate
 			return security + 8 <= read
 				&& BitConverter.ToUInt32(head, security + 4) != 0;
 		}
@@ -180,7 +180,7 @@ internal static class ResourceWriter
 			FreeLibrary(source);
 		}
 
-		string name2 = replace ?? NextName(groups);
+		string groupName = replace ?? NextName(groups);
 		// Start past every existing image id. The old group's ids are in the set too, so no new
 		// image reuses an id that this same update deletes.
 		int id = used.Count == 0 ? 1 : used.Max() + 1;
@@ -263,7 +263,7 @@ internal static class ResourceWriter
 			byte[] group = buffer.ToArray();
 
 			// The group is addressed by ordinal or by name.
-			WithName(name2, n =>
+			WithName(groupName, n =>
 			{
 				if (!UpdateResource(update, groupType, n, lang, group, (uint)group.Length))
 				{
@@ -281,7 +281,7 @@ internal static class ResourceWriter
 				Fail("EndUpdateResource");
 			}
 		}
-		return name2;
+		return groupName;
 	}
 
 	/// <summary>
