@@ -27,14 +27,14 @@ internal static class StripFile
 		var picture = Pictures.ReadPictureWhole(path);
 		// Tiles along the long axis. Leftover pixels are dropped, so 185 by 18 with 18-wide tiles
 		// gives 10 tiles.
-		int long_ = tileW < 1 || tileH < 1 ? 0 : across ? picture.Width / tileW : picture.Height / tileH;
-		if (tileW < 1 || tileH < 1 || long_ < 1)
+		int count = tileW < 1 || tileH < 1 ? 0 : across ? picture.Width / tileW : picture.Height / tileH;
+		if (tileW < 1 || tileH < 1 || count < 1)
 		{
 			throw new InvalidDataException(
 				$"{picture.Width} by {picture.Height} is smaller than one {tileW} by {tileH} tile.");
 		}
 		var doc = new IconDocument(IconKind.Strip) { Strip = new StripInfo(path, tileW, tileH, across), Path = path };
-		for (int n = 0; n < long_; n++)
+		for (int n = 0; n < count; n++)
 		{
 			var tile = new IconImage(tileW, tileH, 32);
 			int x0 = across ? n * tileW : 0;
