@@ -78,10 +78,10 @@ internal static class IclFile
         var all = LoadResources(raw);
         var output = new List<ResourceIcons.Group>();
         int index = 0;
-        foreach (var group in all.Where(r => r.Type is 12 or 14))
+        foreach (var group in all.Where(r => r.Type is RtGroupCursor or RtGroupIcon))
         {
-            bool cursor = group.Type == 12;
-            int itemType = cursor ? 1 : 3;
+            bool cursor = group.Type == RtGroupCursor;
+            int itemType = cursor ? RtCursor : RtIcon;
             // ToDictionary throws if two frame resources of the same type share an id.
             var items = all.Where(r => r.Type == itemType).ToDictionary(r => r.Id, r => r.Data);
             byte[]? buf = BuildIco(group.Data, items, cursor);
@@ -95,9 +95,9 @@ internal static class IclFile
     internal static byte[]? BuildIco(byte[] gd, Dictionary<int, byte[]> items, bool cursor)
     {
         if (gd.Length < 6) return null;
-        int planes = BinaryPrimitives.ReadUInt16LittleEndian(gd.AsSpan(4));
+        int count = BinaryPrimitives.ReadUInt16LittleEndian(gd.AsSpan(4));
         var entries = new List<(byte[] E, byte[] Img)>();
-        for (int i = 0; i < planes && 6 + i * 14 + 14 <= gd.Length; i++)
+        for (int i = 0; i < count && 6 + i * 14 + 14 <= gd.Length; i++)
         {
             var g = gd.AsSpan(6 + i * 14, 14);
             int id = BinaryPrimitives.ReadUInt16LittleEndian(g[12..]);
@@ -179,7 +179,7 @@ internal static class IclFile
                 // nextId is shared across all inputs, so every frame resource gets a unique id
                 // that its group entry points to.
                 w.Write((ushort)nextId);
-                items.Add((nextId++, cursor ? 1 : 3, body));
+                items.Add((nextId++, cursor ? RtCursor : RtIcon, body));
             }
             w.Flush();
             // Names are capped at 60 characters, so the length prefix fits in one byte.
@@ -188,7 +188,7 @@ internal static class IclFile
             string unique = gn;
             // A repeated name gets a separator and a counter appended, starting at 2.
             for (int k = 2; !used.Add(unique); k++) unique = gn + Module.ʘ(495) + k;
-            groups.Add((unique, cursor ? 12 : 14, ms.ToArray()));
+            groups.Add((unique, cursor ? RtGroupCursor : RtGroupIcon, ms.ToArray()));
         }
         // Groups come first, by type in the order the types first appear, and are the only named
         // resources. The names written after the table follow the same order.
