@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using Lorledor.UI;
-using Div = Lorledor.Ico.Model.IconImage;
+using Lorledor.Ico.Model;
 
 namespace Lorledor.Ico.Editor;
 
@@ -115,7 +115,7 @@ sealed class TextDialog : IcoDialog
     /// Returns null for empty words or when nothing visible is drawn. The image is cropped to the
     /// drawn pixels.
     /// </summary>
-    public static Div? Render(string words, TextStyle s, int colour)
+    public static IconImage? Render(string words, TextStyle s, int colour)
     {
         if (string.IsNullOrEmpty(words)) return null;
         // With neither flag set the value is 0, which is FontStyle.Regular.
@@ -150,17 +150,17 @@ sealed class TextDialog : IcoDialog
         // Keeps the coverage, scales it by the colour's alpha and takes the colour's RGB. ">>>"
         // keeps the alpha at 0..255 for negative ints. For coverage 128 and colour alpha 128:
         // 128*128/255 = 64.
-        int[] fill = Array.ConvertAll(Div.FromBitmap(page, 32).Pixels, p =>
+        int[] fill = Array.ConvertAll(IconImage.FromBitmap(page, 32).Pixels, p =>
             p >>> 24 == 0 ? 0 : ((p >>> 24) * (colour >>> 24) / 255) << 24 | (colour & 0xFFFFFF));
         // The outline is built from the recoloured fill in the style's outline colour, then
         // combined with the fill pixel by pixel.
         int[] painted = s.Outline > 0 ? Over(Effects.OutlineOnly(fill, w, h, s.Outline, s.OutlineColour), fill) : fill;
-        var full = new Div(w, h, 32);
+        var full = new IconImage(w, h, 32);
         Array.Copy(painted, full.Pixels, painted.Length);
         // Text made only of spaces has empty bounds and yields no layer.
         Rectangle bounds = full.ContentBounds();
         if (bounds.IsEmpty) return null;
-        var cropped = new Div(bounds.Width, bounds.Height, 32);
+        var cropped = new IconImage(bounds.Width, bounds.Height, 32);
         for (int y = 0; y < bounds.Height; y++)
             for (int x = 0; x < bounds.Width; x++)
                 cropped[x, y] = full[bounds.X + x, bounds.Y + y];
@@ -184,7 +184,7 @@ sealed class TextDialog : IcoDialog
     void Preview(Graphics g)
     {
         g.Clear(StratumTheme.EditorBack);
-        Div? text = Render(Words, Current, textColour);
+        IconImage? text = Render(Words, Current, textColour);
         if (text == null) return;
         using System.Drawing.Bitmap actual = text.ToBitmap();
         int y = Math.Max(4, (previewPanel.Height - text.Height) / 2);
