@@ -134,18 +134,18 @@ sealed class TextDialog : IcoDialog
         int w = Math.Clamp(measured.Width + pad * 2 + 2, 1, 1024);
         int h = Math.Clamp(measured.Height + pad * 2 + 2, 1, 1024);
         using var page = new System.Drawing.Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-        using (Graphics page2 = Graphics.FromImage(page))
+        using (Graphics pageGraphics = Graphics.FromImage(page))
         {
-            page2.Clear(System.Drawing.Color.Transparent);
+            pageGraphics.Clear(System.Drawing.Color.Transparent);
             // Without smoothing each glyph pixel is either fully on or fully off, so alpha is only
             // 0 or 255.
-            page2.TextRenderingHint = s.Smooth
+            pageGraphics.TextRenderingHint = s.Smooth
                 ? System.Drawing.Text.TextRenderingHint.AntiAliasGridFit
                 : System.Drawing.Text.TextRenderingHint.SingleBitPerPixelGridFit;
             // Drawing in white puts the glyph coverage in the alpha channel. The RGB is replaced
             // just below.
             using var brush = new System.Drawing.SolidBrush(System.Drawing.Color.White);
-            page2.DrawString(words, font, brush, pad, pad, System.Drawing.StringFormat.GenericTypographic);
+            pageGraphics.DrawString(words, font, brush, pad, pad, System.Drawing.StringFormat.GenericTypographic);
         }
         // Keeps the coverage, scales it by the colour's alpha and takes the colour's RGB. ">>>"
         // keeps the alpha at 0..255 for negative ints. For coverage 128 and colour alpha 128:
