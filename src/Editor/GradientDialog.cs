@@ -49,10 +49,10 @@ sealed class GradientDialog : IcoDialog
         var remove = new StratumButton { Text = Translate.Text("Delete"), Location = new System.Drawing.Point(324, 96), Size = new System.Drawing.Size(100, 26) };
         // At least two stops are always kept.
         remove.Click += delegate { if (selected >= 0 && gradient.Stops.Count > 2) { gradient.Stops.RemoveAt(selected); selected = -1; bar.Invalidate(); } };
-        var sweep = new StratumButton { Text = Translate.Text("Mirror"), Location = new System.Drawing.Point(430, 96), Size = new System.Drawing.Size(74, 26) };
+        var mirror = new StratumButton { Text = Translate.Text("Mirror"), Location = new System.Drawing.Point(430, 96), Size = new System.Drawing.Size(74, 26) };
         // Positions are flipped but not re-sorted, so "selected" still refers to the same stop.
-        sweep.Click += delegate { gradient = gradient with { Stops = [.. gradient.Stops.Select(st => st with { At = 1 - st.At })] }; bar.Invalidate(); };
-        Controls.AddRange(new System.Windows.Forms.Control[] { start, remove, sweep });
+        mirror.Click += delegate { gradient = gradient with { Stops = [.. gradient.Stops.Select(st => st with { At = 1 - st.At })] }; bar.Invalidate(); };
+        Controls.AddRange(new System.Windows.Forms.Control[] { start, remove, mirror });
         Label(Translate.Text("Drag the markers above. Double-click the preview to add another one."), 208, 134, width: 296)
             .ForeColor = StratumTheme.DisabledText;
         var save = new StratumButton { Text = Translate.Text("Save..."), Location = new System.Drawing.Point(208, 190), Size = new System.Drawing.Size(110, 26) };
