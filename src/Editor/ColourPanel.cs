@@ -10,7 +10,7 @@ internal sealed class ColourPanel : StratumScroll
 	public event Action? ColoursChanged;
 
 	private readonly PairControl _pair;
-	private readonly SvSquare _wheel;
+	private readonly SvSquare _square;
 	private readonly Strip _hueStrip, _alphaStrip;
 	private readonly StratumTextBox _hex;
 	private readonly StratumSpin[] _spins = new StratumSpin[4];
@@ -47,10 +47,10 @@ internal sealed class ColourPanel : StratumScroll
 		BackColor = StratumTheme.WindowBack;
 
 		_pair = new PairControl(this) { Location = new(8, 8), Size = new(64, 52) };
-		_wheel = new SvSquare(this) { Location = new(8, 68), Size = new(200, 140) };
+		_square = new SvSquare(this) { Location = new(8, 68), Size = new(200, 140) };
 		_hueStrip = new Strip(this, false) { Location = new(216, 68), Size = new(16, 140) };
 		_alphaStrip = new Strip(this, true) { Location = new(240, 68), Size = new(16, 140) };
-		Controls.AddRange([_pair, _wheel, _hueStrip, _alphaStrip]);
+		Controls.AddRange([_pair, _square, _hueStrip, _alphaStrip]);
 
 		_hex = new StratumTextBox { Location = new(84, 10), Width = 90 };
 		_hex.Inner.Leave += (_, _) => ApplyHex();
@@ -141,13 +141,13 @@ internal sealed class ColourPanel : StratumScroll
 	private System.Drawing.Color Editing => _active ? _secondary : _primary;
 
 	/// <summary>
-	/// fromWheel skips recomputing HSV because the caller has already set _h, _s and _v. Deriving
+	/// keepHsv skips recomputing HSV because the caller has already set _h, _s and _v. Deriving
 	/// them back from the rounded RGB would lose the hue at greys and let the marker drift.
 	/// </summary>
-	private void Set(System.Drawing.Color c, bool fromWheel = false)
+	private void Set(System.Drawing.Color c, bool keepHsv = false)
 	{
 		if (_active) _secondary = c; else _primary = c;
-		if (!fromWheel) SetHsv(c);
+		if (!keepHsv) SetHsv(c);
 		Sync();
 		ColoursChanged?.Invoke();
 	}
@@ -207,7 +207,7 @@ internal sealed class ColourPanel : StratumScroll
 		_hex.Text = c.A == 0 ? "Alpha: none" : c.A < 255 ? $"#{c.R:X2}{c.G:X2}{c.B:X2}{c.A:X2}" : $"#{c.R:X2}{c.G:X2}{c.B:X2}";
 		_spins[0].Value = c.R; _spins[1].Value = c.G; _spins[2].Value = c.B; _spins[3].Value = c.A;
 		_updating = false;
-		_pair.Invalidate(); _wheel.Invalidate(); _hueStrip.Invalidate(); _alphaStrip.Invalidate();
+		_pair.Invalidate(); _square.Invalidate(); _hueStrip.Invalidate(); _alphaStrip.Invalidate();
 	}
 
 	private void ApplyComponents()
