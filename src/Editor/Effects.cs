@@ -300,21 +300,21 @@ internal static class Effects
     private static int[] Outline(int[] p, int w, int h, double width, bool smooth, int colour)
     {
         var n = new int[p.Length];
-        var canvas = width + (smooth ? 1 : 0);                       // smooth fades one pixel out at the rim
-        var del = (int) Math.Ceiling(canvas);
+        var reach = width + (smooth ? 1 : 0);                       // smooth fades one pixel out at the rim
+        var steps = (int) Math.Ceiling(reach);
         for (var y = 0; y < h; y++) for (var x = 0; x < w; x++)
         {
             double best = 0;
-            for (var dy = -del; dy <= del; dy++) for (var dx = -del; dx <= del; dx++)
+            for (var dy = -steps; dy <= steps; dy++) for (var dx = -steps; dx <= steps; dx++)
             {
                 int sx = x + dx, sy = y + dy;
                 if (sx < 0 || sy < 0 || sx >= w || sy >= h) continue;
                 var sa = A(p[sy * w + sx]);
                 if (sa == 0) continue;
                 var dist = Math.Sqrt(dx * dx + dy * dy);
-                // Smooth coverage is canvas minus distance: width 1 gives 1 at distance 1, .59 on
+                // Smooth coverage is reach minus distance: width 1 gives 1 at distance 1, .59 on
                 // the diagonal and 0 at distance 2. Hard mode with width 1 leaves diagonals out.
-                var cover = smooth ? Math.Clamp(canvas - dist, 0, 1) : (dist <= width + .01 ? 1 : 0);
+                var cover = smooth ? Math.Clamp(reach - dist, 0, 1) : (dist <= width + .01 ? 1 : 0);
                 // Coverage is weighted by the source alpha and the strongest neighbour wins; the
                 // source's own pixels are included at distance 0.
                 best = Math.Max(best, cover * sa / 255);
