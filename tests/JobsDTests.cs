@@ -158,7 +158,7 @@ public class JobsDTests
     {
         using var w = Open(32);
         var img = w.Image!;
-        var buttons = w.Get<List<(StratumRibbonButton Button, int Bits)>>("depth8Buttons");
+        var buttons = w.Get<List<(StratumRibbonButton Button, int Bits)>>("depthButtons");
         w.Click("PNG");
         Assert.True(img.Png);
         // Going below 32 bits gives up the PNG, which then can't be had.

@@ -103,7 +103,7 @@ internal sealed class MainForm : StratumRibbonForm
     /// Depth buttons with the bit count each one sets. ReflectCommands checks the one matching the
     /// image's depth, and checks the 32-bit button as well for an image stored as PNG.
     /// </summary>
-    private readonly List<(StratumRibbonButton Button, int Bits)> depth8Buttons = [];
+    private readonly List<(StratumRibbonButton Button, int Bits)> depthButtons = [];
     private StratumRibbonButton? refreshButton, gradientButton, undoButton, redoButton, saveButton, pngButton, hotspotButton, remakeButton;
     private StratumRibbonButton? iconKind, cursorKind, gridButton, mirrorXButton, mirrorYButton;
     private StratumRibbonEditor? sizeEdit, tolEdit, cornerEdit;
@@ -1547,7 +1547,7 @@ internal sealed class MainForm : StratumRibbonForm
                 Edit(img.SizeText + " to " + IconImage.DepthText(bits), d => { img.Bits = bits; if (bits < 32) img.Png = false; });
             }, false);
             b.ToolTip = tip;
-            depth8Buttons.Add((b, bits));
+            depthButtons.Add((b, bits));
         }
         Depth("True", 32, "True colour");
         Depth("8", 8, "A palette of colours, for the oldest displays");
@@ -2284,7 +2284,7 @@ internal sealed class MainForm : StratumRibbonForm
         cursorKind!.Checked = doc?.Kind == IconKind.Cursor;
         hotspotButton!.Enabled = doc?.Kind == IconKind.Cursor;
         var img = current?.Image;
-        foreach (var (button, bits) in depth8Buttons)
+        foreach (var (button, bits) in depthButtons)
         {
             // && binds tighter than ||: a button is checked when a bitmap image has its depth, or
             // when the image is stored as PNG and this is the 32-bit button.
