@@ -222,14 +222,14 @@ public class JobsETests
     {
         using var w = new Window();
         Choose("open", false);
-        w.Call("SetLibrary");
+        w.Call("PickFromLibrary");
         Assert.Equal("open — from the library", w.Doc!.Title);
         Assert.Equal(IconSets.Windows, w.Doc.Images.Select(i => i.Width));
         Assert.All(w.Doc.Images, i => Assert.True(i.FromSource && !i.IsEmpty));
 
         w.Form.Pick(w.Doc.Images.Single(i => i.Width == 48));
         Choose("save", true);
-        w.Call("SetLibrary");
+        w.Call("PickFromLibrary");
         Assert.True(w.Form.Canvas.Floating);
         Assert.Equal(8, w.Doc.Images.Count);
     }

@@ -1350,7 +1350,7 @@ internal sealed class MainForm : StratumRibbonForm
         AddSmall(fileGroup, "Export PNGs", "export", "Save every size as a PNG picture", (_, _) => ExportPngs());
         // This large button has no StratumImages name; its glyph is set straight after.
         AddLarge(fileGroup, "Lift an icon…", null, "Lift an icon out of a program or a library", (_, _) => PickIconFile(null)).Image = Glyphs.Get("program", 32);
-        AddLarge(fileGroup, "Where the library is…", "images", "Make an icon from the library, or place one on the picture", (_, _) => SetLibrary());
+        AddLarge(fileGroup, "Where the library is…", "images", "Make an icon from the library, or place one on the picture", (_, _) => PickFromLibrary());
 
         var editGroup = home.AddGroup("Edit");
         AddLarge(editGroup, "Paste", "paste", "Paste — over the icon, or in as a new one", (_, _) => Paste());
@@ -1671,7 +1671,7 @@ internal sealed class MainForm : StratumRibbonForm
         stage.AddCommand("New", (_, _) => NewIcon(), StratumImages.Get("new", 16, StratumBadge.None), true);
         stage.AddCommand("Open", (_, _) => OpenFiles(), StratumImages.Get("open", 16, StratumBadge.None), false);
         stage.AddCommand("Lift an icon", (_, _) => PickIconFile(null), Glyphs.Get("program", 16), false);
-        stage.AddCommand("Where the library is…", (_, _) => SetLibrary(), StratumImages.Get("images", 16, StratumBadge.None), false);
+        stage.AddCommand("Where the library is…", (_, _) => PickFromLibrary(), StratumImages.Get("images", 16, StratumBadge.None), false);
         stage.AddCommand("Save", (_, _) => Save(current, false), StratumImages.Get("save", 16, StratumBadge.None), true);
         stage.AddCommand("Save as…", (_, _) => Save(current, true), StratumImages.Get("save-as", 16, StratumBadge.None), false);
         stage.AddCommand("Export PNGs…", (_, _) => ExportPngs(), StratumImages.Get("export", 16, StratumBadge.None), false);
@@ -2147,7 +2147,7 @@ internal sealed class MainForm : StratumRibbonForm
     }
 
     /// <summary>An icon from the library: placed on the picture, or made a new icon.</summary>
-    void SetLibrary()
+    void PickFromLibrary()
     {
         using var dialog = new LibraryDialog(current?.Image != null);
         if (dialog.ShowDialog(this) != DialogResult.OK || dialog.Chosen is not { } chosen) return;
