@@ -458,7 +458,7 @@ internal sealed class MainForm : StratumRibbonForm
             // An .icns file is opened but not recorded in the recent list, and the hint says where
             // it came from.
             if (ext is ".icns")
-            { var icns = IcnsFile.Read(path); Add(icns); statusHint.Text = "Opened from an Apple icon file"; return; }
+            { Add(IcnsFile.Read(path)); statusHint.Text = "Opened from an Apple icon file"; return; }
             // A program or library opens the icon picker on that file instead of a tab.
             if (ResourceIcons.IsProgram(path))
             { PickIconFile(path); return; }
