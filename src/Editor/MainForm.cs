@@ -467,10 +467,10 @@ internal sealed class MainForm : StratumRibbonForm
                 var svg = File.ReadAllText(path);
                 // SvgProblem returns a reason when the drawing can't be used; that reason ends the
                 // message and nothing is opened.
-                var hard = Pictures.SvgProblem(svg);
-                if (hard != null)
+                var problem = Pictures.SvgProblem(svg);
+                if (problem != null)
                 {
-                    StratumMessageBox.Show(this, $"{Path.GetFileName(path)} can't be read here — {hard}.",
+                    StratumMessageBox.Show(this, $"{Path.GetFileName(path)} can't be read here — {problem}.",
                         "Icon", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
                 }
@@ -1264,10 +1264,10 @@ internal sealed class MainForm : StratumRibbonForm
             return;
         }
         // Checked the same way as when an SVG is opened, before anything is changed.
-        var hard = Pictures.SvgProblem(svg);
-        if (hard is not null)
+        var problem = Pictures.SvgProblem(svg);
+        if (problem is not null)
         {
-            StratumMessageBox.Show(this, Path.GetFileName(path) + " can't be redrawn — " + hard + ".", "Drawing from the picture");
+            StratumMessageBox.Show(this, Path.GetFileName(path) + " can't be redrawn — " + problem + ".", "Drawing from the picture");
             return;
         }
         int n = 0;
