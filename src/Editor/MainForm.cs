@@ -1053,9 +1053,9 @@ internal sealed class MainForm : StratumRibbonForm
         if (data.GetDataPresent(DataFormats.FileDrop) && data.GetData(DataFormats.FileDrop) is string[] files && files.Length > 0
             && Pictures.PictureExtensions.Contains(Path.GetExtension(files[0]).ToLowerInvariant()))
             return Pictures.ReadPicture(files[0]);
-        if (Clipboard.ContainsImage() && Clipboard.GetImage() is Bitmap draw)
-            using (draw)
-                return IconImage.FromBitmap(draw, 32);
+        if (Clipboard.ContainsImage() && Clipboard.GetImage() is Bitmap bitmap)
+            using (bitmap)
+                return IconImage.FromBitmap(bitmap, 32);
         return null;
     }
 
