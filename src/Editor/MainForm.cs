@@ -128,7 +128,7 @@ internal sealed class MainForm : StratumRibbonForm
     /// file that couldn't be read, so it isn't read again. Save removes its path so the new picture
     /// is read next time.
     /// </summary>
-    private readonly Dictionary<string, Bitmap?> icons = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, Bitmap?> thumbnails = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// Assigned in BuildBackstage, which the constructor calls through BuildRibbon before anything
     /// reads it.
@@ -947,7 +947,7 @@ internal sealed class MainForm : StratumRibbonForm
         // path, and its cached thumbnail is dropped so the new picture shows there.
         doc.MarkSaved(path);
         Recent.Add(path);
-        icons.Remove(path);
+        thumbnails.Remove(path);
         o.Page!.Text = doc.Title;
         // Size in KB with at most one decimal; for example, 5,300 bytes reads 5.2 KB. Notes follow
         // on layers kept only in a project, and on sizes over 256 left out of an .ico or .cur.
@@ -1712,7 +1712,7 @@ internal sealed class MainForm : StratumRibbonForm
     Bitmap? Thumbnail(string path)
     {
         // Cached per path, with failures cached as null.
-        if (icons.TryGetValue(path, out var bitmap))
+        if (thumbnails.TryGetValue(path, out var bitmap))
             return bitmap;
         try
         {
@@ -1726,7 +1726,7 @@ internal sealed class MainForm : StratumRibbonForm
         {
             bitmap = null;
         }
-        icons[path] = bitmap;
+        thumbnails[path] = bitmap;
         return bitmap;
     }
 
