@@ -103,7 +103,7 @@ internal sealed class MainForm : StratumRibbonForm
     /// Depth buttons with the bit count each one sets. ReflectCommands checks the one matching the
     /// image's depth, and checks the 32-bit button as well for an image stored as PNG.
     /// </summary>
-    private readonly List<(StratumRibbonButton Button, int Bits)> depth8Buttons = [];
+    private readonly List<(StratumRibbonButton Button, int Bits)> depthButtons = [];
     private StratumRibbonButton? refreshButton, gradientButton, undoButton, redoButton, saveButton, pngButton, hotspotButton, remakeButton;
     private StratumRibbonButton? iconKind, cursorKind, gridButton, mirrorXButton, mirrorYButton;
     private StratumRibbonEditor? sizeEdit, tolEdit, cornerEdit;
@@ -128,7 +128,7 @@ internal sealed class MainForm : StratumRibbonForm
     /// file that couldn't be read, so it isn't read again. Save removes its path so the new picture
     /// is read next time.
     /// </summary>
-    private readonly Dictionary<string, Bitmap?> icons = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, Bitmap?> thumbnails = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// Assigned in BuildBackstage, which the constructor calls through BuildRibbon before anything
     /// reads it.
@@ -458,7 +458,7 @@ internal sealed class MainForm : StratumRibbonForm
             // An .icns file is opened but not recorded in the recent list, and the hint says where
             // it came from.
             if (ext is ".icns")
-            { var icns = IcnsFile.Read(path); Add(icns); statusHint.Text = "Opened from an Apple icon file"; return; }
+            { Add(IcnsFile.Read(path)); statusHint.Text = "Opened from an Apple icon file"; return; }
             // A program or library opens the icon picker on that file instead of a tab.
             if (ResourceIcons.IsProgram(path))
             { PickIconFile(path); return; }
@@ -467,10 +467,10 @@ internal sealed class MainForm : StratumRibbonForm
                 var svg = File.ReadAllText(path);
                 // SvgProblem returns a reason when the drawing can't be used; that reason ends the
                 // message and nothing is opened.
-                var hard = Pictures.SvgProblem(svg);
-                if (hard != null)
+                var problem = Pictures.SvgProblem(svg);
+                if (problem != null)
                 {
-                    StratumMessageBox.Show(this, $"{Path.GetFileName(path)} can't be read here — {hard}.",
+                    StratumMessageBox.Show(this, $"{Path.GetFileName(path)} can't be read here — {problem}.",
                         "Icon", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
                 }
@@ -947,7 +947,7 @@ internal sealed class MainForm : StratumRibbonForm
         // path, and its cached thumbnail is dropped so the new picture shows there.
         doc.MarkSaved(path);
         Recent.Add(path);
-        icons.Remove(path);
+        thumbnails.Remove(path);
         o.Page!.Text = doc.Title;
         // Size in KB with at most one decimal; for example, 5,300 bytes reads 5.2 KB. Notes follow
         // on layers kept only in a project, and on sizes over 256 left out of an .ico or .cur.
@@ -1053,9 +1053,9 @@ internal sealed class MainForm : StratumRibbonForm
         if (data.GetDataPresent(DataFormats.FileDrop) && data.GetData(DataFormats.FileDrop) is string[] files && files.Length > 0
             && Pictures.PictureExtensions.Contains(Path.GetExtension(files[0]).ToLowerInvariant()))
             return Pictures.ReadPicture(files[0]);
-        if (Clipboard.ContainsImage() && Clipboard.GetImage() is Bitmap draw)
-            using (draw)
-                return IconImage.FromBitmap(draw, 32);
+        if (Clipboard.ContainsImage() && Clipboard.GetImage() is Bitmap bitmap)
+            using (bitmap)
+                return IconImage.FromBitmap(bitmap, 32);
         return null;
     }
 
@@ -1264,10 +1264,10 @@ internal sealed class MainForm : StratumRibbonForm
             return;
         }
         // Checked the same way as when an SVG is opened, before anything is changed.
-        var hard = Pictures.SvgProblem(svg);
-        if (hard is not null)
+        var problem = Pictures.SvgProblem(svg);
+        if (problem is not null)
         {
-            StratumMessageBox.Show(this, Path.GetFileName(path) + " can't be redrawn — " + hard + ".", "Drawing from the picture");
+            StratumMessageBox.Show(this, Path.GetFileName(path) + " can't be redrawn — " + problem + ".", "Drawing from the picture");
             return;
         }
         int n = 0;
@@ -1350,7 +1350,7 @@ internal sealed class MainForm : StratumRibbonForm
         AddSmall(fileGroup, "Export PNGs", "export", "Save every size as a PNG picture", (_, _) => ExportPngs());
         // This large button has no StratumImages name; its glyph is set straight after.
         AddLarge(fileGroup, "Lift an icon…", null, "Lift an icon out of a program or a library", (_, _) => PickIconFile(null)).Image = Glyphs.Get("program", 32);
-        AddLarge(fileGroup, "Where the library is…", "images", "Make an icon from the library, or place one on the picture", (_, _) => SetLibrary());
+        AddLarge(fileGroup, "Where the library is…", "images", "Make an icon from the library, or place one on the picture", (_, _) => PickFromLibrary());
 
         var editGroup = home.AddGroup("Edit");
         AddLarge(editGroup, "Paste", "paste", "Paste — over the icon, or in as a new one", (_, _) => Paste());
@@ -1547,7 +1547,7 @@ internal sealed class MainForm : StratumRibbonForm
                 Edit(img.SizeText + " to " + IconImage.DepthText(bits), d => { img.Bits = bits; if (bits < 32) img.Png = false; });
             }, false);
             b.ToolTip = tip;
-            depth8Buttons.Add((b, bits));
+            depthButtons.Add((b, bits));
         }
         Depth("True", 32, "True colour");
         Depth("8", 8, "A palette of colours, for the oldest displays");
@@ -1671,7 +1671,7 @@ internal sealed class MainForm : StratumRibbonForm
         stage.AddCommand("New", (_, _) => NewIcon(), StratumImages.Get("new", 16, StratumBadge.None), true);
         stage.AddCommand("Open", (_, _) => OpenFiles(), StratumImages.Get("open", 16, StratumBadge.None), false);
         stage.AddCommand("Lift an icon", (_, _) => PickIconFile(null), Glyphs.Get("program", 16), false);
-        stage.AddCommand("Where the library is…", (_, _) => SetLibrary(), StratumImages.Get("images", 16, StratumBadge.None), false);
+        stage.AddCommand("Where the library is…", (_, _) => PickFromLibrary(), StratumImages.Get("images", 16, StratumBadge.None), false);
         stage.AddCommand("Save", (_, _) => Save(current, false), StratumImages.Get("save", 16, StratumBadge.None), true);
         stage.AddCommand("Save as…", (_, _) => Save(current, true), StratumImages.Get("save-as", 16, StratumBadge.None), false);
         stage.AddCommand("Export PNGs…", (_, _) => ExportPngs(), StratumImages.Get("export", 16, StratumBadge.None), false);
@@ -1712,7 +1712,7 @@ internal sealed class MainForm : StratumRibbonForm
     Bitmap? Thumbnail(string path)
     {
         // Cached per path, with failures cached as null.
-        if (icons.TryGetValue(path, out var bitmap))
+        if (thumbnails.TryGetValue(path, out var bitmap))
             return bitmap;
         try
         {
@@ -1726,7 +1726,7 @@ internal sealed class MainForm : StratumRibbonForm
         {
             bitmap = null;
         }
-        icons[path] = bitmap;
+        thumbnails[path] = bitmap;
         return bitmap;
     }
 
@@ -2147,7 +2147,7 @@ internal sealed class MainForm : StratumRibbonForm
     }
 
     /// <summary>An icon from the library: placed on the picture, or made a new icon.</summary>
-    void SetLibrary()
+    void PickFromLibrary()
     {
         using var dialog = new LibraryDialog(current?.Image != null);
         if (dialog.ShowDialog(this) != DialogResult.OK || dialog.Chosen is not { } chosen) return;
@@ -2284,7 +2284,7 @@ internal sealed class MainForm : StratumRibbonForm
         cursorKind!.Checked = doc?.Kind == IconKind.Cursor;
         hotspotButton!.Enabled = doc?.Kind == IconKind.Cursor;
         var img = current?.Image;
-        foreach (var (button, bits) in depth8Buttons)
+        foreach (var (button, bits) in depthButtons)
         {
             // && binds tighter than ||: a button is checked when a bitmap image has its depth, or
             // when the image is stored as PNG and this is the 32-bit button.
