@@ -167,8 +167,8 @@ public class JobsBTests
         void Export(bool android, bool ios) => Window.Answer<AppSetsDialog>(d =>
         {
             Field<Control>(d, "fldr").Text = sets;
-            (Field<CheckBox>(d, "win").Checked, Field<CheckBox>(d, "mac").Checked) = (false, false);
-            (Field<CheckBox>(d, "lnx").Checked, Field<CheckBox>(d, "issue").Checked) = (android, ios);
+            (Field<CheckBox>(d, "web").Checked, Field<CheckBox>(d, "mac").Checked) = (false, false);
+            (Field<CheckBox>(d, "android").Checked, Field<CheckBox>(d, "ios").Checked) = (android, ios);
             var background = Field<StratumRadioGroup>(d, "bgsel");
             background.SelectedIndex = 1;
             clear = d.Controls.OfType<Label>().Single(l => l.Text.StartsWith("Use white")).Bottom <= background.Top;

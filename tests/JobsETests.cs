@@ -291,7 +291,7 @@ public class JobsETests
                 art[x, y] = Blue;
         var doc = Doc(IconKind.Icon, art);
         using var dialog = new AppSetsDialog(doc, Color.Gold);
-        var boxes = new[] { "win", "mac", "lnx", "issue" }.Select(n => Field<StratumCheck>(dialog, n)).ToArray();
+        var boxes = new[] { "web", "mac", "android", "ios" }.Select(n => Field<StratumCheck>(dialog, n)).ToArray();
         foreach (var b in boxes) b.Checked = false;
         Assert.Equal(Platform.None, dialog.Which);
         Field<StratumRadioGroup>(dialog, "bgsel").SelectedIndex = 1;

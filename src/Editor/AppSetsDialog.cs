@@ -6,17 +6,17 @@ namespace Lorledor.Ico.Editor;
 
 sealed class AppSetsDialog : IcoDialog
 {
-    readonly StratumCheck win;
+    readonly StratumCheck web;
     readonly StratumCheck mac;
-    readonly StratumCheck lnx;
-    readonly StratumCheck issue;
+    readonly StratumCheck android;
+    readonly StratumCheck ios;
     readonly StratumTextBox fldr;
     readonly StratumRadioGroup bgsel;
 
     /// <summary>
     /// Combines the ticked boxes as flags; with none ticked the result is 0.
     /// </summary>
-    public Platform Which => (win.Checked ? Platform.Web : 0) | (mac.Checked ? Platform.MacOs : 0) | (lnx.Checked ? Platform.Android : 0) | (issue.Checked ? Platform.Ios : 0);
+    public Platform Which => (web.Checked ? Platform.Web : 0) | (mac.Checked ? Platform.MacOs : 0) | (android.Checked ? Platform.Android : 0) | (ios.Checked ? Platform.Ios : 0);
     public string Folder        => fldr.Text.Trim();
     /// <summary>
     /// Index 1 yields the colour passed in; any other selection yields Color.White.
@@ -30,10 +30,10 @@ sealed class AppSetsDialog : IcoDialog
 
         Label("Where would you like a sample set?", 14, 12, true);
 
-        win  = Check("Web: favicon.ico of 16 to 48 px, a touch icon, 192 and 512 px and the manifest snippets", 34, true);
+        web  = Check("Web: favicon.ico of 16 to 48 px, a touch icon, 192 and 512 px and the manifest snippets", 34, true);
         mac  = Check("macOS: the AppIcon set, 16 to 1024 px, and AppIcon.icns", 60, true);
-        lnx  = Check("Android: launcher icons of 48 to 192 px, round ones too, and the 512 px store icon", 86, true);
-        issue = Check("iOS: the 1024 px icon on the background, with Contents.json", 112, true);
+        android = Check("Android: launcher icons of 48 to 192 px, round ones too, and the 512 px store icon", 86, true);
+        ios  = Check("iOS: the 1024 px icon on the background, with Contents.json", 112, true);
 
         Label("Use white or transparent behind the icon? Different renderers composite onto different colours, so a white set shows halos on dark taskbars, and a transparent set on little GitHub boxes. A set could include both per size, but they would not be identical, since Windows 11 takes the largest and the others make do, Android at its 512 px prefers transparent, Flathub notes the GitHub square for both.", 14, 146, false, 530).ForeColor =
             StratumTheme.DisabledText;
@@ -99,5 +99,5 @@ sealed class AppSetsDialog : IcoDialog
     /// <summary>
     /// Adds a full-width checkbox at x 14 and the given y.
     /// </summary>
-    StratumCheck Check(string text, int y, bool it = false) {var k = new StratumCheck{Text = text, Location = new(14, y), Size = new(530, 22)}; k.Checked = it; Controls.Add(k); return k;}
+    StratumCheck Check(string text, int y, bool ticked = false) {var k = new StratumCheck{Text = text, Location = new(14, y), Size = new(530, 22)}; k.Checked = ticked; Controls.Add(k); return k;}
 }
