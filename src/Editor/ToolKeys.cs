@@ -14,7 +14,7 @@ internal static class ToolKeys
 	static System.Collections.Generic.Dictionary<Tool, Keys>? cache;
 	static string FilePath => Path.Combine(Program.DataFolder, "icokeys.json");
 
-	public static Keys Of(Tool t) { cache ??= Load(); return cache.TryGetValue(t, out var k) ? k : ToolInfo.Of(t).Item2; }
+	public static Keys Of(Tool t) { cache ??= Load(); return cache.TryGetValue(t, out var k) ? k : ToolInfo.Of(t).Accel; }
 
 	private static System.Collections.Generic.Dictionary<Tool, Keys> Load()
 	{
@@ -29,7 +29,7 @@ internal static class ToolKeys
 	{
 		// Only keys that differ from the defaults are kept. The cache updates even in test runs,
 		// where no file is written.
-		cache = keys.Where(kv => kv.Value != ToolInfo.Of(kv.Key).Item2).ToDictionary(kv => kv.Key, kv => kv.Value);
+		cache = keys.Where(kv => kv.Value != ToolInfo.Of(kv.Key).Accel).ToDictionary(kv => kv.Key, kv => kv.Value);
 		if (Program.TestRun) return;
 		try { Directory.CreateDirectory(Program.DataFolder); File.WriteAllText(FilePath, JsonSerializer.Serialize(cache.ToDictionary(kv => kv.Key.ToString(), kv => kv.Value.ToString()), new JsonSerializerOptions { WriteIndented = true })); } catch { }
 	}
