@@ -9,19 +9,19 @@ namespace Lorledor.Ico.Editor;
 /// <summary>Every image as an 84-pixel row — a checkerboard thumbnail, the pixel size, depth and where it is used — with a dashed placeholder row for each resource size that is still missing. Click to select.</summary>
 internal sealed class ImagesPanel : StratumScroll
 {
-    readonly Strip kit;
+    readonly Strip strip;
 
     public ImagesPanel()
     {
         AutoScroll = true;
         BackColor = StratumTheme.EditorBack;
-        // Pinned at the origin; Layout2 sizes it to the rows, and AutoScroll scrolls it when it is
+        // Pinned at the origin; Arrange sizes it to the rows, and AutoScroll scrolls it when it is
         // taller than the view.
-        kit = new Strip(this) { Location = Point.Empty };
-        Controls.Add(kit);
+        strip = new Strip(this) { Location = Point.Empty };
+        Controls.Add(strip);
         // Rows take the panel's client width, so a resize has to rebuild them.
-        Resize += (_, _) => kit.Layout2();
-        StratumTheme.Changed += delegate { BackColor = StratumTheme.EditorBack; kit.Invalidate(); };
+        Resize += (_, _) => strip.Arrange();
+        StratumTheme.Changed += delegate { BackColor = StratumTheme.EditorBack; strip.Invalidate(); };
     }
 
     public IconDocument? Document { get; private set; }
@@ -38,8 +38,8 @@ internal sealed class ImagesPanel : StratumScroll
     {
         Document = doc;
         Selected = selected;
-        kit.Layout2();
-        kit.Invalidate();
+        strip.Arrange();
+        strip.Invalidate();
     }
 
     sealed class Strip : Control
@@ -54,7 +54,7 @@ internal sealed class ImagesPanel : StratumScroll
 
         public Strip(ImagesPanel p) { panel = p; DoubleBuffered = true; }
 
-        public void Layout2()
+        public void Arrange()
         {
             rows.Clear();
             var doc = panel.Document;
@@ -70,11 +70,11 @@ internal sealed class ImagesPanel : StratumScroll
                 var missing = doc.Kind == IconKind.Icon ? IconSets.Windows.Where(s => !have.Contains(s)).ToList() : [];
                 // Largest first. At equal width, real images come before placeholders because
                 // false sorts before true.
-                foreach (var r in doc.Images.Select(i => (r: i.Width, im: (IconImage?)i, sz: 0))
-                                    .Concat(missing.Select(m => (r: m, im: (IconImage?)null, sz: m)))
-                                    .OrderByDescending(r => r.r).ThenBy(r => r.im is null))
+                foreach (var r in doc.Images.Select(i => (Width: i.Width, Image: (IconImage?)i, Size: 0))
+                                    .Concat(missing.Select(m => (Width: m, Image: (IconImage?)null, Size: m)))
+                                    .OrderByDescending(r => r.Width).ThenBy(r => r.Image is null))
                 {
-                    rows.Add((new Rectangle(0, y, width, Row), r.im, r.sz));
+                    rows.Add((new Rectangle(0, y, width, Row), r.Image, r.Size));
                     y += Row;
                 }
             }
