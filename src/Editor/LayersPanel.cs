@@ -74,11 +74,11 @@ internal sealed class LayersPanel : Panel
     /// gives 100. The unsigned shift keeps the top byte from sign-extending when alpha is 128 or
     /// more.
     /// </summary>
-    private static int WithWheel(int rgba, int layerOpacity)
+    private static int WithOpacity(int argb, int layerOpacity)
     {
-        if (layerOpacity >= 100) return rgba;
-        int a = (int)Math.Round((rgba >>> 24) * layerOpacity / 100.0);
-        return (a << 24) | (rgba & 0xFFFFFF);
+        if (layerOpacity >= 100) return argb;
+        int a = (int)Math.Round((argb >>> 24) * layerOpacity / 100.0);
+        return (a << 24) | (argb & 0xFFFFFF);
     }
 
     private void Move(int dir)
@@ -193,7 +193,7 @@ internal sealed class LayersPanel : Panel
             {
                 // The lower layer's opacity is folded into its alpha. A hidden lower layer adds
                 // nothing, so only the top layer's pixels remain.
-                int a = lower.Visible ? WithWheel(lower.Pixels[p], lower.Opacity) : 0;
+                int a = lower.Visible ? WithOpacity(lower.Pixels[p], lower.Opacity) : 0;
                 // Top pixels that are fully transparent, or that belong to a hidden top layer,
                 // leave the lower pixel unchanged.
                 px[p] = top.Visible && top.Pixels[p] >>> 24 != 0
