@@ -115,7 +115,7 @@ sealed class WindowsPreview : StratumForm
             var s = owner.DisplayScale;
             // Two columns with 12px left, middle and right margins: Width 900 gives 432 each, the
             // second starting at x 456.
-            int third = (Width - 36) / 2;
+            int column = (Width - 36) / 2;
             var backing = new[]
             {
                 ("Light desktop and taskbar", Color.FromArgb(243, 243, 243), Color.White, Color.FromArgb(26, 26, 26), Color.FromArgb(96, 96, 96), Color.FromArgb(229, 229, 229)),
@@ -125,7 +125,7 @@ sealed class WindowsPreview : StratumForm
             using var small = new Font("Segoe UI", (float)(9 * s), GraphicsUnit.Point);
             Color accent = Color.FromArgb(227, 139, 32);
             int y = 10;
-            for (int i = 0; i < 2; i++) TextRenderer.DrawText(g, backing[i].Item1, head, new Point(12 + i * (third + 12), y), StratumTheme.Text);
+            for (int i = 0; i < 2; i++) TextRenderer.DrawText(g, backing[i].Item1, head, new Point(12 + i * (column + 12), y), StratumTheme.Text);
             y += 26;
             string bare = Path.GetFileNameWithoutExtension(doc.Path ?? doc.SourceSvgPath ?? "Icon");
 
@@ -142,7 +142,7 @@ sealed class WindowsPreview : StratumForm
                 for (int i = 0; i < 2; i++)
                 {
                     var (_, back, panel, ink, muted, hover) = backing[i];
-                    var r = new Rectangle(12 + i * (third + 12), y + 18, third, rowH);
+                    var r = new Rectangle(12 + i * (column + 12), y + 18, column, rowH);
                     using (var brush = new SolidBrush(back)) g.FillRectangle(brush, r);
                     Draw(g, sp.Kind, r, image, px, panel, ink, muted, hover, small, bare, s);
                     // Caption stays crisp - it takes the control's own font, not the spot's scale.
@@ -183,26 +183,26 @@ sealed class WindowsPreview : StratumForm
                     TextRenderer.DrawText(g, file + ".exe", small, new Rectangle(toolbar.X + pad * 2 + px, toolbar.Y, toolbar.Width - px - pad * 3, toolbar.Height), ink, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
                     break;
                 case "ListItem": // three cells, the middle one holding the icon with the hover tint and a bar under it
-                    var mark = new Rectangle(r.X + 8, r.Y + 8, r.Width - 16, (int)(48 * sc));
-                    using (var shade = new SolidBrush(panel)) g.FillRectangle(shade, mark);
+                    var taskbar = new Rectangle(r.X + 8, r.Y + 8, r.Width - 16, (int)(48 * sc));
+                    using (var shade = new SolidBrush(panel)) g.FillRectangle(shade, taskbar);
                     int slot = (int)(40 * sc);
                     // Centres three slots: at 100% they span 120px, so they start 60px left of the
                     // middle.
-                    int mx = mark.X + mark.Width / 2 - slot * 3 / 2;
+                    int mx = taskbar.X + taskbar.Width / 2 - slot * 3 / 2;
                     for (int ch = 0; ch < 3; ch++)
                     {
                         // slot - 2 leaves a 2px gap between cells.
-                        var cell = new Rectangle(mx + ch * slot, mark.Y + (mark.Height - slot) / 2, slot - 2, slot);
+                        var cell = new Rectangle(mx + ch * slot, taskbar.Y + (taskbar.Height - slot) / 2, slot - 2, slot);
                         if (ch == 1) { using (var cover = new SolidBrush(hover)) g.FillRectangle(cover, cell); Draw(g, img, cell.X + (cell.Width - px) / 2, cell.Y + (cell.Height - px) / 2); using (var bar = new SolidBrush(Color.FromArgb(96, 205, 255))) g.FillRectangle(bar, cell.X + cell.Width / 2 - (int)(8 * sc), cell.Bottom - (int)(3 * sc), (int)(16 * sc), (int)(3 * sc)); }
                         else using (var ghost = new SolidBrush(Color.FromArgb(128, muted))) { int bx = (int)(18 * sc); g.FillRectangle(ghost, cell.X + (cell.Width - bx) / 2, cell.Y + (cell.Height - bx) / 2, bx, bx); }
                     }
                     break;
                 case "Mark":     // a strip with the icon before a short right-aligned text
-                    var item = new Rectangle(r.X + 8, r.Y + 8, r.Width - 16, (int)(40 * sc));
-                    using (var back = new SolidBrush(panel)) g.FillRectangle(back, item);
-                    int textX = item.Right - pad - (int)(70 * sc);
-                    Draw(g, img, textX - px - pad, item.Y + (item.Height - px) / 2);
-                    TextRenderer.DrawText(g, "12:00", small, new Rectangle(textX, item.Y, (int)(70 * sc), item.Height), ink, TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
+                    var tray = new Rectangle(r.X + 8, r.Y + 8, r.Width - 16, (int)(40 * sc));
+                    using (var back = new SolidBrush(panel)) g.FillRectangle(back, tray);
+                    int textX = tray.Right - pad - (int)(70 * sc);
+                    Draw(g, img, textX - px - pad, tray.Y + (tray.Height - px) / 2);
+                    TextRenderer.DrawText(g, "12:00", small, new Rectangle(textX, tray.Y, (int)(70 * sc), tray.Height), ink, TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
                     break;
                 case "Context":  // three menu rows, the middle one hovered with the icon
                     int rowHeight = (int)(28 * sc);
