@@ -31,21 +31,21 @@ sealed class ProgramDialog : IcoDialog
 		bool signed = ResourceWriter.IsSigned(program);
 		// Only groups of the requested kind are offered, so icons and cursors are never swapped
 		// for each other.
-		List<Group> split = groups.Where(g => g.Cursor == cursor).ToList();
+		List<Group> offered = groups.Where(g => g.Cursor == cursor).ToList();
 
 		Label(cursor ? Language.Text(1384) : Language.Text(1383), 14, 12, true);
 		list = new StratumList { Location = new Drawing.Point(14, 32), Size = new Drawing.Size(530, 210) };
 		list.Items.Add(AddNew);
-		foreach (Group g in split) list.Items.Add(g);
+		foreach (Group g in offered) list.Items.Add(g);
 		// A group shows its 16 px image; the new-icon entry gets the add image.
 		list.ItemImage = item => item is Group g ? Bitmap(g) : StratumImages.Get("add", 16);
 		// Index 0 is the new-icon entry; when any group exists the first one is preselected, so
 		// replacing is the default.
-		list.SelectedIndex = split.Count > 0 ? 1 : 0;
+		list.SelectedIndex = offered.Count > 0 ? 1 : 0;
 		Controls.Add(list);
 
-		string note = split.Count > 0
-			? Language.Text(1387) + (cursor ? Language.Text(555) : Language.Text(409)) + Language.Text(615) + split[0].Name + Language.Text(1388)
+		string note = offered.Count > 0
+			? Language.Text(1387) + (cursor ? Language.Text(555) : Language.Text(409)) + Language.Text(615) + offered[0].Name + Language.Text(1388)
 			: Language.Text(1386);
 		Label(note, 14, 248, false, 530).ForeColor = StratumTheme.DisabledText;
 
