@@ -9,15 +9,15 @@ using static Lorledor.Ico.Tests.Window;
 namespace Lorledor.Ico.Tests;
 
 /// <summary>
-/// J1-J5 and J28 from the window as the program makes it: start, open, new, save, export and the
+/// From the window as the program makes it: start, open, new, save, export and the
 /// backstage, with the rules they rest on.
 /// </summary>
-public class JobsATests
+public class FileTests
 {
     const BindingFlags Inside = BindingFlags.NonPublic | BindingFlags.Instance;
     readonly string dir = Path.Combine(Path.GetTempPath(), "lorledor-tests", Guid.NewGuid().ToString("N"));
 
-    public JobsATests() => Directory.CreateDirectory(dir);
+    public FileTests() => Directory.CreateDirectory(dir);
 
     string Temp(string name) => Path.Combine(dir, name);
 
