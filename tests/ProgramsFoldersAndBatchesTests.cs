@@ -9,11 +9,11 @@ using static Lorledor.Ico.Tests.Window;
 namespace Lorledor.Ico.Tests;
 
 /// <summary>
-/// J6 lift icons out of a program, J7 write one into a program, J8 app sets, J9 folder icons,
-/// J10 strips, J11 batches: through the editor window where it joins them, then their rules.
+/// Lifting icons out of a program, writing one into a program, app sets, folder icons, strips and
+/// batches: through the editor window where it joins them, then their rules.
 /// data/icons.dll holds icon groups APPICON (16 and 8 px) and 7, and cursor group 5 (see FormatsTests).
 /// </summary>
-public class JobsBTests
+public class ProgramsFoldersAndBatchesTests
 {
     const BindingFlags Members = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
 
