@@ -8,12 +8,12 @@ using static Lorledor.Ico.Tests.Window;
 namespace Lorledor.Ico.Tests;
 
 /// <summary>Run alone: Mono's clipboard waits on X events that windows on other threads take.</summary>
-[CollectionDefinition(nameof(JobsCTests), DisableParallelization = true)]
-public class JobsCAlone { }
+[CollectionDefinition(nameof(DrawingTests), DisableParallelization = true)]
+public class DrawingTestsAlone { }
 
 /// <summary>The clipboard, the screen, every tool and its options, undo, text and the keys, through the editor window.</summary>
-[Collection(nameof(JobsCTests))]
-public class JobsCTests
+[Collection(nameof(DrawingTests))]
+public class DrawingTests
 {
     const int Red = unchecked((int)0xFFFF0000), Blue = unchecked((int)0xFF0000FF);
     const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Instance;
