@@ -8,7 +8,7 @@ using static Lorledor.Ico.Tests.Window;
 namespace Lorledor.Ico.Tests;
 
 /// <summary>Sizes, layers, depth and kind, turning, colours, effects and curves, through the editor window.</summary>
-public class JobsDTests
+public class IconAndEffectsTests
 {
     // A blue square with a red corner.
     const string Svg = "<svg viewBox=\"0 0 32 32\"><rect width=\"32\" height=\"32\" fill=\"#2060c0\"/><rect width=\"8\" height=\"8\" fill=\"#ff0000\"/></svg>";
