@@ -1,4 +1,4 @@
-// Into a program (J7): ResourceWriter.Write on a copy of data/icons.dll (see FormatsTests) through
+// Into a program: ResourceWriter.Write on a copy of data/icons.dll (see FormatsTests) through
 // the kernel32 stand-in in stubs/win32, read back with ResourceIcons.
 using System.Runtime.CompilerServices;
 using Lorledor.Ico.Formats;

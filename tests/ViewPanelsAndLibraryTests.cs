@@ -8,10 +8,10 @@ using static Lorledor.Ico.Tests.Window;
 namespace Lorledor.Ico.Tests;
 
 /// <summary>
-/// View, the Check and Frames panels, the library, the command line and App sets: jobs J22-J25 and
-/// J29, and issue 10's App sets boxes and missing sizes.
+/// View, the Check and Frames panels, the library, the command line and App sets, with what the
+/// App sets boxes write and the rule for missing Windows sizes.
 /// </summary>
-public class JobsETests
+public class ViewPanelsAndLibraryTests
 {
     const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
     const int Blue = unchecked((int)0xFF2060C0);
