@@ -305,11 +305,11 @@ public class DrawingTests
         {
             // Brush on P clashes with the pencil: told, and nothing saved.
             var told = Window.AnswerMessage();
-            Window.Answer<ShortcutsDialog>(d => { Combo(d, Tool.Brush).SelectedItem = "P"; ((Button)Field<StratumButton>(d, "Ok")).PerformClick(); }, DialogResult.Cancel);
+            Window.Answer<ShortcutsDialog>(d => { Combo(d, Tool.Brush).SelectedItem = "P"; Field<StratumButton>(d, "Ok").PerformClick(); }, DialogResult.Cancel);
             w.Click("Shortcuts…");
             Assert.StartsWith("P is used by: Pencil, Brush", told());
             Assert.Equal(Keys.B, ToolKeys.Of(Tool.Brush));
-            Window.Answer<ShortcutsDialog>(d => { Combo(d, Tool.Brush).SelectedItem = "7"; ((Button)Field<StratumButton>(d, "Ok")).PerformClick(); });
+            Window.Answer<ShortcutsDialog>(d => { Combo(d, Tool.Brush).SelectedItem = "7"; Field<StratumButton>(d, "Ok").PerformClick(); });
             w.Click("Shortcuts…");
             Assert.Equal(Keys.D7, ToolKeys.Of(Tool.Brush));
             Assert.Equal(Keys.None, ToolKeys.Of(Tool.Smudge));
