@@ -8,12 +8,12 @@ using static Lorledor.Ico.Tests.Window;
 namespace Lorledor.Ico.Tests;
 
 /// <summary>Run alone: Mono's clipboard waits on X events that windows on other threads take.</summary>
-[CollectionDefinition(nameof(JobsCTests), DisableParallelization = true)]
-public class JobsCAlone { }
+[CollectionDefinition(nameof(DrawingTests), DisableParallelization = true)]
+public class DrawingTestsAlone { }
 
 /// <summary>The clipboard, the screen, every tool and its options, undo, text and the keys, through the editor window.</summary>
-[Collection(nameof(JobsCTests))]
-public class JobsCTests
+[Collection(nameof(DrawingTests))]
+public class DrawingTests
 {
     const int Red = unchecked((int)0xFFFF0000), Blue = unchecked((int)0xFF0000FF);
     const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Instance;
@@ -305,11 +305,11 @@ public class JobsCTests
         {
             // Brush on P clashes with the pencil: told, and nothing saved.
             var told = Window.AnswerMessage();
-            Window.Answer<ShortcutsDialog>(d => { Combo(d, Tool.Brush).SelectedItem = "P"; ((Button)Field<StratumButton>(d, "Ok")).PerformClick(); }, DialogResult.Cancel);
+            Window.Answer<ShortcutsDialog>(d => { Combo(d, Tool.Brush).SelectedItem = "P"; Field<StratumButton>(d, "Ok").PerformClick(); }, DialogResult.Cancel);
             w.Click("Shortcuts…");
             Assert.StartsWith("P is used by: Pencil, Brush", told());
             Assert.Equal(Keys.B, ToolKeys.Of(Tool.Brush));
-            Window.Answer<ShortcutsDialog>(d => { Combo(d, Tool.Brush).SelectedItem = "7"; ((Button)Field<StratumButton>(d, "Ok")).PerformClick(); });
+            Window.Answer<ShortcutsDialog>(d => { Combo(d, Tool.Brush).SelectedItem = "7"; Field<StratumButton>(d, "Ok").PerformClick(); });
             w.Click("Shortcuts…");
             Assert.Equal(Keys.D7, ToolKeys.Of(Tool.Brush));
             Assert.Equal(Keys.None, ToolKeys.Of(Tool.Smudge));
