@@ -1775,7 +1775,7 @@ internal sealed class MainForm : StratumRibbonForm
     {
         // A digit key shows as its digit, so D3 gives " (3)"; other keys show as their name, for
         // example " (B)". Tools with no key get no suffix.
-        var tip = ToolInfo.Of(tool).Item3;
+        var tip = ToolInfo.Of(tool).Hint;
         var key = ToolKeys.Of(tool);
         return tip + (key != Keys.None
             ? " (" + (key >= Keys.D0 && key <= Keys.D9 ? ((int)key - (int)Keys.D0).ToString() : key.ToString()) + ")"
@@ -2151,19 +2151,19 @@ internal sealed class MainForm : StratumRibbonForm
     {
         using var dialog = new LibraryDialog(current?.Image != null);
         if (dialog.ShowDialog(this) != DialogResult.OK || dialog.Chosen is not { } chosen) return;
-        // Item2 is used as the name and Item3 as the drawing. Placing needs an open image;
+        // The label is used as the name and the source as the drawing. Placing needs an open image;
         // otherwise a new icon is made at every Windows size.
         if (dialog.Place && current?.Image is { } img)
         {
-            var placed = IconSets.Draw(null, chosen.Item3, Math.Min(img.Width, img.Height));
-            canvas.PasteFloating(placed, null, "Place " + chosen.Item2);
-            statusHint.Text = $"{chosen.Item2} — {placed.Width}×{placed.Height}, ready to put where you want it";
+            var placed = IconSets.Draw(null, chosen.Source, Math.Min(img.Width, img.Height));
+            canvas.PasteFloating(placed, null, "Place " + chosen.Label);
+            statusHint.Text = $"{chosen.Label} — {placed.Width}×{placed.Height}, ready to put where you want it";
             return;
         }
-        var doc = IconSets.Make(null, chosen.Item3, IconSets.Windows, IconKind.Icon);
-        doc.Origin = chosen.Item2 + " — from the library";
+        var doc = IconSets.Make(null, chosen.Source, IconSets.Windows, IconKind.Icon);
+        doc.Origin = chosen.Label + " — from the library";
         Add(doc, dirty: true);
-        statusHint.Text = "Made from " + chosen.Item2 + ", in every size Windows uses";
+        statusHint.Text = "Made from " + chosen.Label + ", in every size Windows uses";
     }
 
     /// <summary>
@@ -2264,7 +2264,7 @@ internal sealed class MainForm : StratumRibbonForm
         sizeEdit!.EditValue = (decimal)settings.Size;
         loading = false;
         // The hint becomes the current tool's tip.
-        statusHint.Text = ToolInfo.Of(canvas.Tool).Item3;
+        statusHint.Text = ToolInfo.Of(canvas.Tool).Hint;
     }
 
     /// <summary>The commands enabled and checked as the document and its image allow.</summary>
